@@ -10,11 +10,11 @@ using Microsoft.Ehome.Epg;
 using Microsoft.Win32;
 using System.Collections;
 using System.Xml;
-using Microsoft.Windows.MediaCenter;
 using MediaCenter.Video;
 using ehiProxy;
 using ehRecObj;
 using System.Threading;
+using MCEClassLibrary;
 
 namespace MCEClassLibraryXP
 {
