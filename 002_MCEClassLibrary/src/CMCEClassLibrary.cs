@@ -12,7 +12,6 @@ using System.Runtime.Serialization.Formatters;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.TV;
 using Microsoft.MediaCenter.TV.Epg;
-using Microsoft.MediaCenter.TV.Configuration;
 using Microsoft.MediaCenter.TV.Scheduling;
 
 using Microsoft.Ehome.Epg;
@@ -443,9 +442,9 @@ namespace MCEClassLibrary
                 // "Restore a series event schedule that has been canceled" and "Create new series event schedule" are exclusive. 
                 if (bIsSeriesBeenCanceled)
                 {
-                    // Returns with strResult still "false" even when the restore works, since the
-                    // restore path gives no conflict list.
+                    // The restore path gives no conflict list, so a restore that works returns "".
                     RestoreSeriesScheduleEvent(id, StartTime, ProgramTitle, _EventSchedule);
+                    strResult = "";
                 }
                 else
                 {
@@ -595,8 +594,8 @@ namespace MCEClassLibrary
 
             Trace.WriteLine("[CMCEClassLibrary] Create EventSchedule OK");
 
-            // The originator id carries the start time after the "NordeVel" prefix, which
-            // RestoreSeriesScheduleEvent later cuts back out with Substring(9).
+            // The originator id carries the start time after the eight-letter "NordeVel" prefix,
+            // which RestoreSeriesScheduleEvent later cuts back out with Substring(8).
             result = scheduler.CreateScheduleRequest(xr, policy, "NordeVel" + StartTime, out request); //Use StartTime for identify Request
 
             Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
@@ -625,7 +624,7 @@ namespace MCEClassLibrary
                     sr = se.GetScheduleRequest();
                     String originatorId = sr.OriginatorId;
                     if (originatorId.Contains("NordeVel"))
-                        StartTime = originatorId.Substring(9);
+                        StartTime = originatorId.Substring(8);
                     seTemp = se;//Keep the found event so it stays scheduled when the series is restored
                     break;
                 }
@@ -1080,9 +1079,9 @@ namespace MCEClassLibrary
                     return false;
                 }
 
-                // Throws when there is no Requested event in range, since GetNearestScheduleEvent
-                // returns null; the catch then returns false without clearing LiveStreaming.
-                DateTime nearestStartTime = GetNearestScheduleEvent().StartTime;
+                // With no Requested event in range, GetNearestScheduleEvent returns null and the
+                // nearest start stays DateTime.MinValue, so the default 30 minutes is tried.
+                DateTime nearestStartTime = GetNearestScheduleEvent()?.StartTime ?? DateTime.MinValue;
                 Int64 minutes = 30;
 
                 if (nearestStartTime != DateTime.MinValue)

@@ -120,12 +120,12 @@ namespace StandIns
                     }
                     foreach (Recording other in AllLocked())
                     {
-                        if ((other.State == RecordingState.Pending || other.State == RecordingState.Recording) && other.StartTime < recording.EndTime && recording.StartTime < other.EndTime)
+                        if (checkConflicts && (other.State == RecordingState.Pending || other.State == RecordingState.Recording) && other.StartTime < recording.EndTime && recording.StartTime < other.EndTime)
                         {
                             recording.Conflicts.Add(other);
                         }
                     }
-                    recording.State = checkConflicts && recording.Conflicts.Count > 0 ? RecordingState.Conflict : RecordingState.Pending;
+                    recording.State = recording.Conflicts.Count > 0 ? RecordingState.Conflict : RecordingState.Pending;
                     request.Recordings.Add(recording);
                     if (request.Recordings.Count == 1)
                     {

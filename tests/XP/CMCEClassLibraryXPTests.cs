@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using MCEClassLibraryXP;
 using StandIns;
+using Tests;
 using Xunit;
 
 namespace XPTests
@@ -31,16 +32,6 @@ namespace XPTests
                 Recorder.Reset();
                 Thread.Sleep(2500);
             }
-        }
-
-        static string[][] Records(string list)
-        {
-            return list.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(r => r.Substring(1, r.Length - 2).Split(new[] { "\",\"" }, StringSplitOptions.None)).ToArray();
-        }
-
-        static long UnixSeconds(DateTime time)
-        {
-            return new DateTimeOffset(time).ToUnixTimeSeconds();
         }
 
         // Local start of the n-th guide entry of a program on a service, as XP's requests take it.
@@ -74,22 +65,22 @@ namespace XPTests
         [Fact]
         public void GuideListingGivesEachEntryOfTheWindowWithQuotesTripled()
         {
-            long now = UnixSeconds(DateTime.Now);
+            long now = Records.UnixSeconds(DateTime.Now);
 
-            string[][] entries = Records(library.GetMCEEPG("1", now.ToString(), (now + 2 * 3600).ToString()));
+            string[][] entries = Records.Of(library.GetMCEEPG("1", now.ToString(), (now + 2 * 3600).ToString()));
 
             Assert.Equal(new[] { "Morning News", "Quiz Hour", "Say \"\"\"Hi\"\"\"" }, entries.Select(e => e[0]));
             Assert.Equal(new[] { "Headlines of the day", " ", "News" }, new[] { entries[0][3], entries[0][4], entries[0][5] });
             Assert.Equal("A talk show with \"\"\"guests\"\"\"", entries[2][3]);
-            Assert.Equal(DateTime.Now.AddMinutes(-30).Ticks, DateTime.FromFileTime(long.Parse(entries[0][1])).Ticks, TimeSpan.FromMinutes(1).Ticks);
+            Assert.Equal(DateTime.Now.AddMinutes(-30).Ticks, Records.Time(entries[0][1]).Ticks, TimeSpan.FromMinutes(1).Ticks);
         }
 
         [Fact]
         public void GuideListingKeepsEntriesCrossingEitherEdgeOfTheWindow()
         {
-            long now = UnixSeconds(DateTime.Now);
+            long now = Records.UnixSeconds(DateTime.Now);
 
-            string[][] entries = Records(library.GetMCEEPG("1", (now + 60).ToString(), (now + 45 * 60).ToString()));
+            string[][] entries = Records.Of(library.GetMCEEPG("1", (now + 60).ToString(), (now + 45 * 60).ToString()));
 
             Assert.Equal(new[] { "Morning News", "Quiz Hour" }, entries.Select(e => e[0]));
             Assert.Equal("", library.GetMCEEPG("5", now.ToString(), (now + 3600).ToString()));
@@ -115,10 +106,10 @@ namespace XPTests
             Assert.Equal("", library.AddMCESchedule("2", LocalAt(DateTime.Now.AddHours(6)), "30", "0"));
             Assert.Equal("false", library.AddMCESchedule("99", LocalAt(DateTime.Now.AddHours(6)), "30", "0"));
 
-            string[][] schedules = Records(library.GetMCESchedule("", ""));
+            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
             Assert.Single(schedules);
             Assert.Equal("ONE", schedules[0][0]);
-            Assert.Equal(30, (DateTime.FromFileTime(long.Parse(schedules[0][2])) - DateTime.FromFileTime(long.Parse(schedules[0][1]))).TotalMinutes);
+            Assert.Equal(30, Records.Minutes(schedules[0]));
         }
 
         [Fact]
@@ -126,7 +117,7 @@ namespace XPTests
         {
             Assert.Equal("", library.AddMCESchedule("9", LocalAt(DateTime.Now.AddHours(6)), "30", "127"));
 
-            Assert.Equal(7, Records(library.GetMCESchedule("", "")).Length);
+            Assert.Equal(7, Records.Of(library.GetMCESchedule("", "")).Length);
         }
 
         [Fact]
@@ -134,9 +125,9 @@ namespace XPTests
         {
             DateTime start = DateTime.Now.AddHours(6);
             library.AddMCESchedule("2", LocalAt(start), "60", "0");
-            string first = Records(library.GetMCESchedule("", ""))[0][5];
+            string first = Records.Of(library.GetMCESchedule("", ""))[0][5];
 
-            string[][] conflicts = Records(library.AddMCESchedule("9", LocalAt(start.AddMinutes(30)), "60", "0"));
+            string[][] conflicts = Records.Of(library.AddMCESchedule("9", LocalAt(start.AddMinutes(30)), "60", "0"));
 
             Assert.Single(conflicts);
             Assert.Equal(new[] { "ONE", " ", first }, new[] { conflicts[0][0], conflicts[0][3], conflicts[0][5] });
@@ -148,7 +139,7 @@ namespace XPTests
             Assert.Equal("", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 0), "Quiz Hour", "0"));
             Assert.Equal("false", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 0), "Morning News", "0"));
 
-            string[][] schedules = Records(library.GetMCESchedule("", ""));
+            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
             Assert.Single(schedules);
             Assert.Equal(new[] { "Quiz Hour", "Questions and answers", "WillOccur" }, new[] { schedules[0][3], schedules[0][4], schedules[0][6] });
         }
@@ -158,7 +149,7 @@ namespace XPTests
         {
             Assert.Equal("", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 1), "Quiz Hour", "1"));
 
-            Assert.Equal(3, Records(library.GetMCESchedule("", "")).Count(s => s[3] == "Quiz Hour"));
+            Assert.Equal(3, Records.Of(library.GetMCESchedule("", "")).Count(s => s[3] == "Quiz Hour"));
         }
 
         [Fact]
@@ -168,7 +159,7 @@ namespace XPTests
             library.AddMCEEpgSchedule("8", GuideStart(1, 4, 0), "Morning News", "0");
             WaitUntilRecording();
 
-            string[][] schedules = Records(library.GetMCESchedule("", ""));
+            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
 
             Assert.Equal(new[] { "IsOccurring", "WillOccur" }, schedules.Select(s => s[6]));
             Assert.Equal(new[] { "", "NEWSHD" }, schedules.Select(s => s[0]));
@@ -179,7 +170,7 @@ namespace XPTests
         public void DeleteRemovesTheScheduleAndRefusesAnUnknownId()
         {
             library.AddMCESchedule("2", LocalAt(DateTime.Now.AddHours(6)), "30", "0");
-            string id = Records(library.GetMCESchedule("", ""))[0][5];
+            string id = Records.Of(library.GetMCESchedule("", ""))[0][5];
 
             Assert.True(library.DeleteMCESchedule(id));
             Assert.Equal("", library.GetMCESchedule("", ""));
@@ -195,7 +186,7 @@ namespace XPTests
 
             Assert.True(library.RecordCurrentProgram("0"));
 
-            string[][] schedules = Records(library.GetMCESchedule("", ""));
+            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
             Assert.Single(schedules);
             Assert.Equal(new[] { "ONE", "Morning News" }, new[] { schedules[0][0], schedules[0][3] });
         }
@@ -209,9 +200,9 @@ namespace XPTests
 
             Assert.True(library.RecordCurrentProgram(QuietChannelIndex.ToString()));
 
-            string[][] schedules = Records(library.GetMCESchedule("", ""));
+            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
             Assert.Equal(new[] { "QUIET", "IsOccurring" }, new[] { schedules[0][0], schedules[0][6] });
-            Assert.Equal(20, (DateTime.FromFileTime(long.Parse(schedules[0][2])) - DateTime.FromFileTime(long.Parse(schedules[0][1]))).TotalMinutes);
+            Assert.Equal(20, Records.Minutes(schedules[0]));
             Assert.Equal("1", Host.Setting("LiveStreaming"));
             Assert.Equal(QuietChannelIndex, library.GetChannelIndex("4"));
         }
@@ -227,8 +218,8 @@ namespace XPTests
 
             Assert.True(library.RecordCurrentProgram(QuietChannelIndex.ToString()));
 
-            string[] recording = Records(library.GetMCESchedule("", "")).Single(s => s[6] == "IsOccurring");
-            DateTime end = DateTime.FromFileTime(long.Parse(recording[2]));
+            string[] recording = Records.Of(library.GetMCESchedule("", "")).Single(s => s[6] == "IsOccurring");
+            DateTime end = Records.Time(recording[2]);
             Assert.True(end <= next && end > next.AddMinutes(-2), "ends at " + end);
         }
 
@@ -257,7 +248,7 @@ namespace XPTests
 
             string id = library.GetRecordingScheduleId();
 
-            Assert.Equal(Records(library.GetMCESchedule("", ""))[0][5], id);
+            Assert.Equal(Records.Of(library.GetMCESchedule("", ""))[0][5], id);
             Assert.Contains("Recorded TV", library.GetScheduleRecordPath(id));
             Assert.Equal(library.GetScheduleRecordPath(id), library.GetLiveTvRecordPath());
             Assert.Equal("", library.GetScheduleRecordPath(""));
@@ -269,13 +260,13 @@ namespace XPTests
             library.AddMCESchedule("4", LocalAt(DateTime.Now.AddSeconds(90)), "30", "0");
             Assert.Equal("\"1\"", library.GetApproachingSchedule().Split(',')[6].TrimEnd(';'));
             library.AddMCESchedule("2", LocalAt(DateTime.Now.AddHours(6)), "30", "0");
-            library.DeleteMCESchedule(Records(library.GetMCESchedule("", ""))[0][5]);
+            library.DeleteMCESchedule(Records.Of(library.GetMCESchedule("", ""))[0][5]);
             Assert.Equal("", library.GetApproachingSchedule());
 
             library.AddMCESchedule("9", LocalAt(DateTime.Now), "30", "0");
             WaitUntilRecording();
 
-            string[] approaching = Records(library.GetApproachingSchedule())[0];
+            string[] approaching = Records.Of(library.GetApproachingSchedule())[0];
             Assert.Equal(new[] { "QUIET", library.GetRecordingScheduleId(), "2" }, new[] { approaching[0], approaching[5], approaching[6] });
         }
 
