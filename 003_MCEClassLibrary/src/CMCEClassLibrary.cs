@@ -29,7 +29,7 @@ namespace MCEClassLibrary
         protected Dictionary<string, string> _ScheduleEventIdToTitle = (new Dictionary<string, string>());
         protected Dictionary<string, string> _ScheduleEventIdToDescription = (new Dictionary<string, string>());
 
-        internal IEPGProvider _EPGProvider = new NullEPGProvider();
+        internal IEPGProvider _EPGProvider = new FijiEPGProvider();
         protected int _WaitForRecordingTime;
 
         public CMCEClassLibrary()
@@ -342,7 +342,7 @@ namespace MCEClassLibrary
         /// <param name="startTime">StartTime put a fake value</param>
         /// <param name="programTitle">Program title</param>
         /// <param name="repeatMode">RepeatMode always equal to 0</param>
-        /// <returns>Always "false", no ScheduleEvent is created</returns>
+        /// <returns>Empty string for success, otherwise "false" and nothing is kept</returns>
         public String
         AddMCEEpgSchedule(string id, string startTime, string programTitle, string repeatMode, ConflictResolutionPolicy policy, out ScheduleRequest request)
         {
@@ -353,11 +353,15 @@ namespace MCEClassLibrary
             {
                 Trace.WriteLine("[CMCEClassLibrary][AddMCEEpgSchedule] IN");
 
-                request = null;
-
+                CreateScheduleRequestResult result;
+                request = CreateScheduleRequest(id, startTime, programTitle, repeatMode, policy, null, _EventSchedule, out result);
                 Trace.WriteLine("[CMCEClassLibrary][AddMCEEpgSchedule] OUT");
-
-                return "false";
+                if (result != CreateScheduleRequestResult.Success)
+                {
+                    request.Cancel();
+                    return "false";
+                }
+                return "";
             }
         }
 
@@ -873,7 +877,7 @@ namespace MCEClassLibrary
                                             "\"" + endTimeLocal.ToFileTime() + "\"," +
                                             "\"" + title + "\"," +
                                             "\"" + description + "\"," +
-                                            "\"12345678\",\"1\";";
+                                            "\"" + approachingEvent.Id + "\",\"1\";";
 
                                 Trace.WriteLine("[CMCEClassLibrary][GetApproachingSchedule] " + channelNumber + " " +
                                            channelName + ", " +

@@ -1,61 +1,25 @@
 using System;
 using System.Data;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
-using MCEClassLibrary;
 using StandIns;
 using Tests;
 using Xunit;
 
-namespace VistaTests
+namespace MCEClassLibraryTests
 {
-    public class CMCEClassLibraryVistaTests : IDisposable
+    /// <summary>
+    /// The Vista part's own tests.
+    /// </summary>
+    public partial class CMCEClassLibraryTests
     {
-        const string QuietChannelIndex = "4";
-        CMCEClassLibrary library;
-        bool tracking;
-
-        public CMCEClassLibraryVistaTests()
+        static bool NextScheduleSignalled(int milliseconds)
         {
-            Host.Setup("1", "1");
-            library = new CMCEClassLibrary();
+            return Host.Wait(Host.NextSchedule, milliseconds);
         }
 
-        // A library that tracks a one-click recording may still be waiting to signal its start;
-        // it is given time to do so before the next test.
-        public void Dispose()
+        static bool NextScheduleGoSignalled(int milliseconds)
         {
-            Recorder.Reset();
-            if (tracking)
-            {
-                Thread.Sleep(2500);
-            }
-        }
-
-        static string UtcAt(DateTime time)
-        {
-            return time.ToString("yyyy-MM-ddTHH:mm:ss");
-        }
-
-        // UTC start of the n-th guide entry of a program on a service, as Vista's requests take it.
-        string GuideStart(int program, int service, int n)
-        {
-            DataSet entries = library.SqlCommand("select starttime from scheduleentries where program=" + program + " and service=" + service + " order by starttime");
-            return UtcAt((DateTime)entries.Tables[0].Rows[n][0]);
-        }
-
-        void WaitUntilRecording()
-        {
-            for (int i = 0; i < 50 && library.GetRecordingScheduleId() == null; ++i)
-            {
-                Thread.Sleep(100);
-            }
-        }
-
-        string[][] Schedules()
-        {
-            return Records.Of(new CMCEClassLibrary().GetMCESchedule("", "")).OrderBy(s => s[1]).ToArray();
+            return Host.Wait(Host.NextScheduleGo, milliseconds);
         }
 
         [Fact]
@@ -82,7 +46,7 @@ namespace VistaTests
             string channelNumber, title, startTime;
 
             Assert.True(library.GetCurrentProgramData("4", out channelNumber, out title, out startTime));
-            Assert.Equal(new[] { "8", "Say \"Hi\"", GuideStart(2, 4, 0) }, new[] { channelNumber, title, startTime });
+            Assert.Equal(new[] { "8", "Say \"Hi\"", UtcAt(GuideStart(2, 4, 0)) }, new[] { channelNumber, title, startTime });
             Assert.False(library.GetCurrentProgramData("5", out channelNumber, out title, out startTime));
         }
 
@@ -100,23 +64,10 @@ namespace VistaTests
         }
 
         [Fact]
-        public void ManualRecordingOverlappingAnotherReturnsItsRecordsAndLeavesNoRequest()
-        {
-            DateTime start = DateTime.UtcNow.AddHours(6);
-            library.AddMCESchedule("2", UtcAt(start), "60", "0");
-            string[] first = Schedules()[0];
-
-            string[][] conflicts = Records.Of(library.AddMCESchedule("9", UtcAt(start.AddMinutes(30)), "60", "0"));
-
-            Assert.Equal(new[] { first.Take(6) }, conflicts.Select(c => c.AsEnumerable()));
-            Assert.Single(Schedules());
-        }
-
-        [Fact]
         public void GuideRecordingMatchesTitleAndStart()
         {
-            Assert.Equal("", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 0), "Quiz Hour", "0"));
-            Assert.Equal("false", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 0), "Weather", "0"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "0"));
+            Assert.Equal("false", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Weather", "0"));
 
             string[][] schedules = Schedules();
             Assert.Single(schedules);
@@ -126,30 +77,16 @@ namespace VistaTests
         [Fact]
         public void GuideRecordingRestoresACancelledOccurrenceOfASeries()
         {
-            Assert.Equal("", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 0), "Quiz Hour", "1"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "1"));
             string[][] series = Schedules();
             Assert.Equal(3, series.Length);
             Assert.True(library.DeleteMCESchedule(series[1][5]));
             Assert.True(library.DeleteMCESchedule(series[2][5]));
             Assert.Single(Schedules());
 
-            Assert.Equal("", library.AddMCEEpgSchedule("2", GuideStart(3, 1, 1), "Quiz Hour", "1"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 1)), "Quiz Hour", "1"));
 
             Assert.Equal(new[] { series[0][1], series[1][1] }, Schedules().Select(s => s[1]));
-        }
-
-        [Fact]
-        public void ScheduleListGivesTheStateOfEachSchedule()
-        {
-            library.AddMCESchedule("4", UtcAt(DateTime.UtcNow), "30", "0");
-            library.AddMCEEpgSchedule("8", GuideStart(1, 4, 0), "Morning News", "0");
-            WaitUntilRecording();
-
-            string[][] schedules = Schedules();
-
-            Assert.Equal(new[] { "IsOccurring", "WillOccur" }, schedules.Select(s => s[6]));
-            Assert.Equal(new[] { "4", "NEWSHD" }, schedules.Select(s => s[0]));
-            Assert.Equal("Football Live", schedules[0][3]);
         }
 
         [Fact]
@@ -169,104 +106,6 @@ namespace VistaTests
             Assert.Empty(Schedules());
             Assert.False(library.DeleteMCESchedule(series[1][5]));
             Assert.False(library.DeleteMCESchedule(series[0][5]));
-        }
-
-        [Fact]
-        public void RecordCurrentProgramRecordsTheChannelForRecordDuration()
-        {
-            tracking = true;
-            Host.SetSetting("RecordDuration", "20");
-            library.GetMCEchannellist();
-
-            Assert.True(library.RecordCurrentProgram(QuietChannelIndex));
-
-            string[] recording = Schedules().Single();
-            Assert.Equal("QUIET", recording[0]);
-            Assert.Equal(20, Records.Minutes(recording));
-            Assert.Equal("1", Host.Setting("LiveStreaming"));
-        }
-
-        [Fact]
-        public void RecordCurrentProgramIsShortenedBeforeTheNextSchedule()
-        {
-            tracking = true;
-            Host.SetSetting("RecordDuration", "120");
-            DateTime next = DateTime.Now.AddMinutes(10);
-            library.AddMCESchedule("4", UtcAt(next.ToUniversalTime()), "30", "0");
-            library.GetMCEchannellist();
-
-            Assert.True(library.RecordCurrentProgram(QuietChannelIndex));
-
-            string[][] schedules = Schedules();
-            Assert.Equal(new[] { "QUIET", "4" }, schedules.Select(s => s[0]));
-            DateTime end = Records.Time(schedules[0][2]);
-            Assert.True(end <= next && end > next.AddMinutes(-2), "ends at " + end);
-        }
-
-        [Fact]
-        public void RecordCurrentProgramStreamsTheRecordingAlreadyRunning()
-        {
-            library.AddMCESchedule("4", UtcAt(DateTime.UtcNow), "30", "0");
-            WaitUntilRecording();
-            library.GetMCEchannellist();
-
-            Assert.True(library.RecordCurrentProgram(QuietChannelIndex));
-
-            Assert.Equal("0", Host.Setting("LiveStreaming"));
-            Assert.True(Host.Wait(Host.NextSchedule, 0));
-            Assert.Equal(library.GetScheduleRecordPath(library.GetRecordingScheduleId()), Host.Setting("currentRecordPath"));
-            Assert.Single(Schedules());
-        }
-
-        [Fact]
-        public void RecordingInProgressGivesItsIdAndPaths()
-        {
-            Assert.Null(library.GetRecordingScheduleId());
-            Assert.Equal("", library.GetScheduleRecordPath(null));
-            library.AddMCESchedule("4", UtcAt(DateTime.UtcNow), "30", "0");
-            WaitUntilRecording();
-            Thread.Sleep(500);
-
-            string id = library.GetRecordingScheduleId();
-
-            Assert.Equal(Schedules()[0][5], id);
-            Assert.Contains("Recorded TV", library.GetScheduleRecordPath(id));
-            Assert.Equal(library.GetScheduleRecordPath(id), library.GetLiveTvRecordPath());
-        }
-
-        [Fact]
-        public void ApproachingScheduleIsTheRunningRecordingOrOneStartingWithinTwoMinutes()
-        {
-            library.AddMCESchedule("2", UtcAt(DateTime.UtcNow.AddHours(6)), "30", "0");
-            Assert.Equal("", library.GetApproachingSchedule());
-            library.AddMCESchedule("4", UtcAt(DateTime.UtcNow.AddSeconds(90)), "30", "0");
-            string[] approaching = Records.Of(library.GetApproachingSchedule()).Single();
-            Assert.Equal(new[] { "4", "1" }, new[] { approaching[0], approaching[6] });
-
-            library.AddMCESchedule("9", UtcAt(DateTime.UtcNow), "1", "0");
-            WaitUntilRecording();
-
-            approaching = Records.Of(library.GetApproachingSchedule()).Single();
-            Assert.Equal(new[] { "QUIET", library.GetRecordingScheduleId(), "2" }, new[] { approaching[0], approaching[5], approaching[6] });
-        }
-
-        [Fact]
-        public void StateChangesPublishTheOneClickRecordingAndSignalItsStartAndEnd()
-        {
-            tracking = true;
-            Host.SetSetting("WaitRecordTime", "2");
-            library = new CMCEClassLibrary();
-            library.GetMCEchannellist();
-
-            Assert.True(library.RecordCurrentProgram(QuietChannelIndex));
-            Stopwatch sinceRequest = Stopwatch.StartNew();
-
-            Assert.True(Host.Wait(Host.NextSchedule, 5000));
-            Assert.InRange(sinceRequest.ElapsedMilliseconds, 1950, 4500);
-            Assert.Equal(library.GetScheduleRecordPath(library.GetRecordingScheduleId()), library.GetLiveTvRecordPath());
-            Assert.True(Host.Wait(Host.NextScheduleGo, 70000));
-            Assert.Equal("0", Host.Setting("LiveStreaming"));
-            Assert.Equal("", library.GetLiveTvRecordPath());
         }
 
         [Fact]
