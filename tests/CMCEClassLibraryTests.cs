@@ -56,9 +56,15 @@ namespace MCEClassLibraryTests
             }
         }
 
+        // The schedules in order of start, as a library that has listed none of them before sees
+        // them (a library keeps each record it lists). One library serves every test, so that
+        // the libraries handling each state change stay few.
+        static CMCEClassLibrary observer;
+
         static string[][] Schedules()
         {
-            return Records.Of(new CMCEClassLibrary().GetMCESchedule("", "")).OrderBy(s => s[1]).ToArray();
+            observer = observer ?? new CMCEClassLibrary();
+            return Records.Of(observer.GetMCESchedule("", "")).OrderBy(s => s[1]).ToArray();
         }
 
         [Fact]
@@ -128,6 +134,7 @@ namespace MCEClassLibraryTests
             tracking = true;
             library.AddMCESchedule("4", UtcAt(DateTime.UtcNow), "30", "0");
             WaitUntilRecording();
+            Thread.Sleep(500);
             library.GetMCEchannellist();
 
             Assert.True(library.RecordCurrentProgram(QuietChannelIndex));
