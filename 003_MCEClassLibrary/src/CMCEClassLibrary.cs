@@ -184,18 +184,24 @@ namespace MCEClassLibrary
                 XmlReader mXmlFile;
                 mXmlFile = XmlReader.Create(myFileStream);
                 ScheduleRequest createdRequest = null;
-                // The originator id "LiveStreaming" is what ClearLiveStreamingSchedule later
-                // matches to find this component's requests.
-                CreateScheduleRequestResult mResult = _EventSchedule.CreateScheduleRequest(
-                                                      mXmlFile,  // XmlReader with manual Record XML configuration.
-                                                      ConflictResolutionPolicy.AskUser,
-                                                      _LiveStreamingTag,  // String originatorId
-                                                      out createdRequest);
+                CreateScheduleRequestResult mResult;
+                try
+                {
+                    // The originator id "LiveStreaming" is what ClearLiveStreamingSchedule later
+                    // matches to find this component's requests.
+                    mResult = _EventSchedule.CreateScheduleRequest(
+                                                          mXmlFile,  // XmlReader with manual Record XML configuration.
+                                                          ConflictResolutionPolicy.AskUser,
+                                                          _LiveStreamingTag,  // String originatorId
+                                                          out createdRequest);
 
-                Trace.WriteLine("[CMCEClassLibrary][AddMCESchedule] CreateScheduleRequestResult = " + mResult);
-
-                mXmlFile.Close();
-                myFileStream.Close();
+                    Trace.WriteLine("[CMCEClassLibrary][AddMCESchedule] CreateScheduleRequestResult = " + mResult);
+                }
+                finally
+                {
+                    mXmlFile.Close();
+                    myFileStream.Close();
+                }
                 if (mResult == CreateScheduleRequestResult.Success)
                 {
                     ICollection<ScheduleEvent> ScheduleEvents = createdRequest.GetScheduleEvents();
@@ -374,18 +380,23 @@ namespace MCEClassLibrary
 
             Trace.WriteLine("[CMCEClassLibrary] Create EventSchedule OK");
 
-            // Here the originator id is "NordeVel" plus the start time, so these requests are not
-            // matched by ClearLiveStreamingSchedule.
-            result = scheduler.CreateScheduleRequest(
-            mXmlFile,  // XmlReader with manual Record XML configuration.
-            policy,		// ConflictResolutionPolicy
-            "NordeVel" + StartTime,			// String originatorId
-            out request);
+            try
+            {
+                // Here the originator id is "NordeVel" plus the start time, so these requests are not
+                // matched by ClearLiveStreamingSchedule.
+                result = scheduler.CreateScheduleRequest(
+                mXmlFile,  // XmlReader with manual Record XML configuration.
+                policy,		// ConflictResolutionPolicy
+                "NordeVel" + StartTime,			// String originatorId
+                out request);
 
-            Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
-
-            mXmlFile.Close();
-            myFileStream.Close();
+                Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
+            }
+            finally
+            {
+                mXmlFile.Close();
+                myFileStream.Close();
+            }
             return request;
         }
 

@@ -66,9 +66,9 @@ namespace MCEClassLibraryTests
         [Fact]
         public void ManualRecordingIsScheduledOrFails()
         {
+            Assert.Throws<Microsoft.MediaCenter.TV.Scheduling.EventScheduleException>(() => library.AddMCESchedule("99", UtcAt(DateTime.UtcNow.AddHours(6)), "30", "0"));
             Assert.Equal("", library.AddMCESchedule("2", UtcAt(DateTime.UtcNow.AddHours(6)), "30", "0"));
             Assert.Equal("", library.AddMCESchedule("9", UtcAt(DateTime.UtcNow.AddHours(8)), "30", "127"));
-            Assert.Throws<Microsoft.MediaCenter.TV.Scheduling.EventScheduleException>(() => library.AddMCESchedule("99", UtcAt(DateTime.UtcNow.AddHours(6)), "30", "0"));
 
             string[][] schedules = Schedules();
             Assert.Equal(8, schedules.Length);
@@ -80,6 +80,7 @@ namespace MCEClassLibraryTests
         [Fact]
         public void GuideRecordingMatchesTitleAndStartAndKeepsNothingInConflict()
         {
+            Assert.Throws<Microsoft.MediaCenter.TV.Scheduling.EventScheduleException>(() => library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hr", "1"));
             Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "1"));
             Assert.Equal("false", library.AddMCEEpgSchedule("4", UtcAt(GuideStart(5, 2, 0)), "Late Movie", "0"));
 
