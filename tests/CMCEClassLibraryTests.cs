@@ -42,12 +42,6 @@ namespace MCEClassLibraryTests
             return time.ToString("yyyy-MM-ddTHH:mm:ss");
         }
 
-        // UTC start of the n-th guide entry of a program on a service, as the requests take it.
-        static DateTime GuideStart(int program, int service, int n)
-        {
-            return (DateTime)GuideFile.Query("select starttime from scheduleentries where program = @p0 and service = @p1 order by starttime", program, service).Rows[n][0];
-        }
-
         void WaitUntilRecording()
         {
             for (int i = 0; i < 50 && string.IsNullOrEmpty(library.GetRecordingScheduleId()); ++i)
@@ -85,7 +79,7 @@ namespace MCEClassLibraryTests
         {
             tracking = true;
             library.AddMCESchedule("2", UtcAt(DateTime.UtcNow), "30", "0");
-            library.AddMCEEpgSchedule("8", UtcAt(GuideStart(1, 4, 0)), "Morning News", "0");
+            library.AddMCEEpgSchedule("8", UtcAt(Records.GuideStart(1, 4, 0)), "Morning News", "0");
             WaitUntilRecording();
 
             string[][] schedules = Schedules();

@@ -46,7 +46,7 @@ namespace MCEClassLibraryTests
             string channelNumber, title, startTime;
 
             Assert.True(library.GetCurrentProgramData("4", out channelNumber, out title, out startTime));
-            Assert.Equal(new[] { "8", "Say \"Hi\"", UtcAt(GuideStart(2, 4, 0)) }, new[] { channelNumber, title, startTime });
+            Assert.Equal(new[] { "8", "Say \"Hi\"", UtcAt(Records.GuideStart(2, 4, 0)) }, new[] { channelNumber, title, startTime });
             Assert.False(library.GetCurrentProgramData("5", out channelNumber, out title, out startTime));
         }
 
@@ -66,8 +66,8 @@ namespace MCEClassLibraryTests
         [Fact]
         public void GuideRecordingMatchesTitleAndStart()
         {
-            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "0"));
-            Assert.Equal("false", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Weather", "0"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 0)), "Quiz Hour", "0"));
+            Assert.Equal("false", library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 0)), "Weather", "0"));
 
             string[][] schedules = Schedules();
             Assert.Single(schedules);
@@ -77,14 +77,14 @@ namespace MCEClassLibraryTests
         [Fact]
         public void GuideRecordingRestoresACancelledOccurrenceOfASeries()
         {
-            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "1"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 0)), "Quiz Hour", "1"));
             string[][] series = Schedules();
             Assert.Equal(3, series.Length);
             Assert.True(library.DeleteMCESchedule(series[1][5]));
             Assert.True(library.DeleteMCESchedule(series[2][5]));
             Assert.Single(Schedules());
 
-            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 1)), "Quiz Hour", "1"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 1)), "Quiz Hour", "1"));
 
             Assert.Equal(new[] { series[0][1], series[1][1] }, Schedules().Select(s => s[1]));
         }

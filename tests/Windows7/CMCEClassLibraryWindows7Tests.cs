@@ -49,7 +49,7 @@ namespace MCEClassLibraryTests
             Assert.Equal(new[] { "Morning News", "Quiz Hour", "Say \"\"\"Hi\"\"\"" }, entries.Select(e => e[0]));
             Assert.Equal(new[] { "Questions and answers", "3", "Sports,Quiz" }, entries[1].Skip(3));
             Assert.Equal(new[] { "A talk show with \"\"\"guests\"\"\"", "1", "Talk" }, entries[2].Skip(3));
-            Assert.Equal(GuideStart(1, 1, 0).ToLocalTime(), Records.Time(entries[0][1]));
+            Assert.Equal(Records.GuideStart(1, 1, 0).ToLocalTime(), Records.Time(entries[0][1]));
             Assert.Equal(" ", Records.Of(library.GetMCEEPG("1", (now + 220 * 60).ToString(), (now + 230 * 60).ToString())).Single()[5]);
         }
 
@@ -59,7 +59,7 @@ namespace MCEClassLibraryTests
             string channelNumber, title, startTime;
 
             Assert.True(library.GetCurrentProgramData("4", out channelNumber, out title, out startTime));
-            Assert.Equal(new[] { "8", "Say \"Hi\"", GuideStart(2, 4, 0).ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss") }, new[] { channelNumber, title, startTime });
+            Assert.Equal(new[] { "8", "Say \"Hi\"", Records.GuideStart(2, 4, 0).ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss") }, new[] { channelNumber, title, startTime });
             Assert.False(library.GetCurrentProgramData("5", out channelNumber, out title, out startTime));
         }
 
@@ -80,9 +80,9 @@ namespace MCEClassLibraryTests
         [Fact]
         public void GuideRecordingMatchesTitleAndStartAndKeepsNothingInConflict()
         {
-            Assert.Throws<Microsoft.MediaCenter.TV.Scheduling.EventScheduleException>(() => library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hr", "1"));
-            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(GuideStart(3, 1, 0)), "Quiz Hour", "1"));
-            Assert.Equal("false", library.AddMCEEpgSchedule("4", UtcAt(GuideStart(5, 2, 0)), "Late Movie", "0"));
+            Assert.Throws<Microsoft.MediaCenter.TV.Scheduling.EventScheduleException>(() => library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 0)), "Quiz Hr", "1"));
+            Assert.Equal("", library.AddMCEEpgSchedule("2", UtcAt(Records.GuideStart(3, 1, 0)), "Quiz Hour", "1"));
+            Assert.Equal("false", library.AddMCEEpgSchedule("4", UtcAt(Records.GuideStart(5, 2, 0)), "Late Movie", "0"));
 
             string[][] schedules = Schedules();
             Assert.Equal(3, schedules.Length);

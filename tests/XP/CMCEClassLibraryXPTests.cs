@@ -37,8 +37,7 @@ namespace XPTests
         // Local start of the n-th guide entry of a program on a service, as XP's requests take it.
         string GuideStart(int program, int service, int n)
         {
-            DataSet entries = library.SqlCommand("select starttime from scheduleentries where program=" + program + " and service=" + service + " order by starttime");
-            return ((DateTime)entries.Tables[0].Rows[n][0]).ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss");
+            return LocalAt(Records.GuideStart(program, service, n).ToLocalTime());
         }
 
         static string LocalAt(DateTime time)
