@@ -172,10 +172,10 @@ namespace MCEClassLibraryXP
                     // non-numeric value throws here, and the catch below only logs it.
                     RecordingScheduleItem = RecordingScheduleItems.ItemWithID(Convert.ToInt32(CurrentRecord));
                     // A null item means the schedule was removed. In that case, and when the
-                    // schedule ends or is cancelled, live streaming is switched off and the path
-                    // is cleared before the end event is raised, so the listener reads the updated
-                    // registry values.
-                    if (RecordingScheduleItem == null || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_CANCELLED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_COMPLETED)
+                    // schedule ends, fails or is cancelled, live streaming is switched off and the
+                    // path is cleared before the end event is raised, so the listener reads the
+                    // updated registry values.
+                    if (RecordingScheduleItem == null || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_CANCELLED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_COMPLETED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_COMPLETED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_FAILED)
                     {
                         bIsRecording = false;
                         RegistryKey strLiveStreaming = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
@@ -228,6 +228,7 @@ namespace MCEClassLibraryXP
         public string AddMCESchedule(string id, string StartTime, string duration, string RepeatMode)
         {
             Trace.WriteLine("[CMCEClassLibraryXP] AddMCESchedule"+id+" "+StartTime+" "+duration);
+            short nRepeatMode = Convert.ToInt16(RepeatMode);
             XmlTextWriter xmlWriter = new XmlTextWriter(RecordRequestXMLpath, System.Text.Encoding.UTF8);
             xmlWriter.Formatting = System.Xml.Formatting.Indented;
 
@@ -240,7 +241,7 @@ namespace MCEClassLibraryXP
             // one bit per day, marks the request as recurring. Zero, negatives and larger values
             // give a one-time recording. A non-numeric or out-of-Int16 value throws before any
             // file is written.
-            if (Convert.ToInt16(RepeatMode) >0 && Convert.ToInt16(RepeatMode)<128)
+            if (nRepeatMode >0 && nRepeatMode<128)
             {
                 xmlWriter.WriteAttributeString("daysOfWeek", RepeatMode);
                 xmlWriter.WriteAttributeString("isRecurring", "true");
@@ -418,6 +419,7 @@ namespace MCEClassLibraryXP
         public string AddMCEEpgSchedule(string id, string StartTime, string ProgramTitle, string RepeatMode)
         {
             Trace.WriteLine("[CMCEClassLibraryXP] AddMCEEpgSchedule" + id + " " + StartTime + " " + ProgramTitle);
+            short nRepeatMode = Convert.ToInt16(RepeatMode);
             XmlTextWriter xmlWriter = new XmlTextWriter(RecordRequestXMLpath, System.Text.Encoding.UTF8);
             xmlWriter.Formatting = System.Xml.Formatting.Indented;
 
@@ -427,7 +429,7 @@ namespace MCEClassLibraryXP
             xmlWriter.WriteStartElement("programRecord");
             // Any positive RepeatMode marks the request as recurring. It is not range-checked as
             // it is in AddMCESchedule.
-            if (Convert.ToInt16(RepeatMode) > 0)
+            if (nRepeatMode > 0)
             {
                 xmlWriter.WriteAttributeString("isRecurring", "true");
             }
@@ -457,7 +459,8 @@ namespace MCEClassLibraryXP
             xmlWriter.WriteEndDocument();
             xmlWriter.Close();
 
-            // This stream is held open until after Submit and closed only on the normal path.
+            // This only checks that the file just written can be opened for reading. The stream
+            // is closed again straight away.
             FileStream fs;
             try
             {
@@ -469,6 +472,7 @@ namespace MCEClassLibraryXP
                 Trace.WriteLine("[CMCEClassLibraryXP] new FileStream bad"+ex.ToString());
                 return "false";
             }
+            fs.Close();
 
             Trace.WriteLine("[CMCEClassLibraryXP] open FileStream");
             TextReader textReader = File.OpenText(RecordRequestXMLpath);
@@ -495,7 +499,6 @@ namespace MCEClassLibraryXP
             {
                 stream.Close();
             }
-            fs.Close();
 
             switch (result)
             {
@@ -1001,21 +1004,22 @@ namespace MCEClassLibraryXP
                         CurrentRecord = GetRecordingScheduleId();
                         return true;
                     }
-                    // When the shortened request also fails, an existing recording path means
-                    // something is already recording. Streaming is switched off and the start
-                    // event is signalled, and the call still returns true. The cast throws if the
-                    // value is stored as something other than a string.
+                    // When the shortened request also fails, a published recording path means
+                    // something is already recording. Streaming is switched off, the start event
+                    // is signalled and the call returns true; with no path it returns false. The
+                    // cast throws if the value is stored as something other than a string.
                     RegistryKey recordingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live");
                     string strRecordingPath = (string)recordingKey.GetValue("currentRecordPath");
                     recordingKey.Close();
-                    if (strRecordingPath != "")
+                    if (!string.IsNullOrEmpty(strRecordingPath))
                     {
                         RegistryKey strRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
                         strRegKey.SetValue("LiveStreaming", "0");
                         strRegKey.Close();
                         SetEvent(MCENextScheduleEvent);
+                        return true;
                     }
-                    return true;
+                    return false;
                 }
 
                
@@ -1051,9 +1055,9 @@ namespace MCEClassLibraryXP
         }
 
         /// <summary>
-        /// Finds the program airing now on the service whose identifier is id. It returns the
-        /// channel number as ProgramId and the local start time. id must parse as Int64, or the
-        /// call throws.
+        /// Finds the program airing now on the service whose id, as the channel list gives it, is
+        /// id. It returns the channel number as ProgramId and the local start time. id must parse
+        /// as Int64, or the call throws.
         /// </summary>
         public bool GetCurrentProgramData(string id, out string ProgramId, out string ProgramTitle, out string ProgramTime)
         {
@@ -1072,7 +1076,7 @@ namespace MCEClassLibraryXP
             connection.Open();
 
             SqlLiteCommand command1 = (SqlLiteCommand)connection.CreateCommand();
-            command1.CommandText = "select program, starttime, endtime from scheduleentries where service=" + Convert.ToInt64(id) + " order by scheduleentries.starttime";
+            command1.CommandText = "select scheduleentries.program, scheduleentries.starttime, scheduleentries.endtime from scheduleentries, services where services.identifier = scheduleentries.service and services.id = '" + Convert.ToInt64(id) + "' order by scheduleentries.starttime";
             command1.CommandType = CommandType.Text;
 
             SqlLiteDataAdapter adapter1 = new SqlLiteDataAdapter();
@@ -1100,7 +1104,7 @@ namespace MCEClassLibraryXP
 
                         DataSet dataSets = new DataSet();
                         SqlLiteCommand commands = (SqlLiteCommand)connection.CreateCommand();
-                        commands.CommandText = "select virtualchannelnumber from services where identifier=" + Convert.ToInt64(id);
+                        commands.CommandText = "select virtualchannelnumber from services where id='" + Convert.ToInt64(id) + "'";
                         commands.CommandType = CommandType.Text;
                         SqlLiteDataAdapter adapters = new SqlLiteDataAdapter();
                         adapters.SelectCommand = commands;
@@ -1124,8 +1128,9 @@ namespace MCEClassLibraryXP
 
 
         /// <summary>
-        /// Same lookup as above, but it also returns the end time. The times are formatted from the
-        /// stored values without ToLocalTime, unlike the overload above.
+        /// Same lookup as above, but it also returns the end time. The start is local time, as the
+        /// guide request takes it; the end is formatted from the stored UTC value without
+        /// ToLocalTime, as the schedules it is compared with are kept in UTC.
         /// </summary>
         public bool GetCurrentProgramData(string id, out string ProgramId, out string ProgramTitle, out string ProgramStartTime, out string ProgramEndTime)
         {
@@ -1148,7 +1153,7 @@ namespace MCEClassLibraryXP
             connection.Open();
 
             SqlLiteCommand command1 = (SqlLiteCommand)connection.CreateCommand();
-            command1.CommandText = "select program, starttime, endtime from scheduleentries where service=" + Convert.ToInt64(id) + " order by scheduleentries.starttime";
+            command1.CommandText = "select scheduleentries.program, scheduleentries.starttime, scheduleentries.endtime from scheduleentries, services where services.identifier = scheduleentries.service and services.id = '" + Convert.ToInt64(id) + "' order by scheduleentries.starttime";
             command1.CommandType = CommandType.Text;
 
             SqlLiteDataAdapter adapter1 = new SqlLiteDataAdapter();
@@ -1174,7 +1179,7 @@ namespace MCEClassLibraryXP
 
                         DataSet dataSets = new DataSet();
                         SqlLiteCommand commands = (SqlLiteCommand)connection.CreateCommand();
-                        commands.CommandText = "select virtualchannelnumber from services where identifier=" + Convert.ToInt64(id);
+                        commands.CommandText = "select virtualchannelnumber from services where id='" + Convert.ToInt64(id) + "'";
                         commands.CommandType = CommandType.Text;
                         SqlLiteDataAdapter adapters = new SqlLiteDataAdapter();
                         adapters.SelectCommand = commands;
@@ -1184,7 +1189,7 @@ namespace MCEClassLibraryXP
                         foreach (DataRow dsRow1x in dataSet.Tables[0].Rows)
                         {
                             ProgramTitle = dsRow1x[0].ToString();
-                            ProgramStartTime = startTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                            ProgramStartTime = startTime.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss");
                             ProgramEndTime = endTime.ToString("yyyy-MM-ddTHH:mm:ss");
                             bResult = true;
                         }
@@ -1308,16 +1313,14 @@ namespace MCEClassLibraryXP
                         string strServiceId = ScheduleItem.ServiceID;
                         // title
                         string strTitle = ScheduleItem.Title;
-                        // Unlike the other lists, a null title or description is not replaced
-                        // here. Replace then throws, the catch logs it, and "" is returned.
-                        if (strTitle == "")
+                        if (strTitle == "" || strTitle == null)
                         {
                             strTitle = " ";
                         }
                         strTitle = strTitle.Replace("\"", "\"\"\"");
                         // description
                         string strDescription = ScheduleItem.Description;
-                        if (strDescription == "")
+                        if (strDescription == "" || strDescription == null)
                         {
                             strDescription = " ";
                         }
@@ -1371,14 +1374,14 @@ namespace MCEClassLibraryXP
                     string strServiceId = ScheduleItem.ServiceID;
                     // title
                     string strTitle = ScheduleItem.Title;
-                    if (strTitle == "")
+                    if (strTitle == "" || strTitle == null)
                     {
                         strTitle = " ";
                     }
                     strTitle = strTitle.Replace("\"", "\"\"\"");
                     // description
                     string strDescription = ScheduleItem.Description;
-                    if (strDescription == "")
+                    if (strDescription == "" || strDescription == null)
                     {
                         strDescription = " ";
                     }

@@ -15,6 +15,7 @@ namespace StandIns
         public const string SettingsKey = @"SOFTWARE\NordeVel\NordeVel Live";
         public static IntPtr NextSchedule;
         public static IntPtr NextScheduleGo;
+        static string guide;
 
         [DllImport("kernel32.dll")]
         static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, [MarshalAs(UnmanagedType.LPStr)] string lpName);
@@ -39,14 +40,9 @@ namespace StandIns
                 key.SetValue("RecordDuration", recordDuration);
             }
 
-            string guide = Path.Combine(Path.GetTempPath(), "guide-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".db");
+            guide = Path.Combine(Path.GetTempPath(), "guide-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".db");
             File.Delete(guide);
-            using (SqliteConnection connection = new SqliteConnection("Data Source=" + guide + ";Version=3"))
-            using (SqliteCommand command = new SqliteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "guide.sql")), connection))
-            {
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            UpdateGuide(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "guide.sql")));
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG"))
             {
                 key.SetValue("currentEpg", guide);
@@ -58,6 +54,19 @@ namespace StandIns
             NextScheduleGo = CreateEvent(IntPtr.Zero, false, false, @"Global\MCENextScheduleGo");
             Wait(NextSchedule, 0);
             Wait(NextScheduleGo, 0);
+        }
+
+        /// <summary>
+        /// Runs SQL on the installed guide, as a guide download would change it.
+        /// </summary>
+        public static void UpdateGuide(string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + guide + ";Version=3"))
+            using (SqliteCommand command = new SqliteCommand(sql, connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
         }
 
         /// <summary>

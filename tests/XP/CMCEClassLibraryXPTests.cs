@@ -45,6 +45,23 @@ namespace XPTests
             return time.ToString("yyyy-MM-ddTHH:mm:ss");
         }
 
+        // Runs the calls as on a machine in this time zone.
+        static void InTimeZone(string zone, Action calls)
+        {
+            string machineZone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                calls();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", machineZone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         void WaitUntilRecording()
         {
             for (int i = 0; i < 50 && library.GetRecordingScheduleId() == ""; ++i)
@@ -97,6 +114,10 @@ namespace XPTests
             Assert.Equal("Say \"Hi\"", title);
             Assert.InRange((DateTime.Parse(endTime) - DateTime.UtcNow).TotalMinutes, 44, 45);
             Assert.False(library.GetCurrentProgramData("5", out channelNumber, out title, out startTime));
+
+            Host.UpdateGuide("update services set id = identifier + 40");
+            Assert.True(library.GetCurrentProgramData("41", out channelNumber, out title, out startTime));
+            Assert.Equal(new[] { "2", "Morning News" }, new[] { channelNumber, title });
         }
 
         [Fact]
@@ -181,13 +202,19 @@ namespace XPTests
         public void RecordCurrentProgramRecordsTheProgramOnNowFromTheGuide()
         {
             tracking = true;
-            library.GetMCEchannellist();
+            // Service ids other than the guide's row identifiers, on a machine east of UTC.
+            Host.UpdateGuide("update services set id = identifier + 40");
+            InTimeZone("Asia/Tokyo", () =>
+            {
+                library.GetMCEchannellist();
 
-            Assert.True(library.RecordCurrentProgram("0"));
+                Assert.True(library.RecordCurrentProgram("0"));
 
-            string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
-            Assert.Single(schedules);
-            Assert.Equal(new[] { "ONE", "Morning News" }, new[] { schedules[0][0], schedules[0][3] });
+                string[][] schedules = Records.Of(library.GetMCESchedule("", ""));
+                Assert.Single(schedules);
+                Assert.Equal(new[] { "ONE", "Morning News" }, new[] { schedules[0][0], schedules[0][3] });
+                Assert.Equal(60, Records.Minutes(schedules[0]));
+            });
         }
 
         [Fact]
