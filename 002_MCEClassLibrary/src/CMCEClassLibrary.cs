@@ -175,6 +175,10 @@ namespace MCEClassLibrary
             xws.Indent = true;
             xws.IndentChars = "   ";
             xws.NewLineOnAttributes = true;
+            // Values 1 to 127 are a day-of-week mask written straight into daysOfWeek; 0 and 128
+            // and above give a one-off recording. Convert.ToInt16 throws on non-numeric text or
+            // values over 32767, and the caller turns that into "false".
+            int nReptMode = Convert.ToInt16(RepeatMode); // Prevent 0 , 128 , Manual consider non-repeat
             // Every request is written to the same fixed file and read straight back, so two
             // overlapping add calls would overwrite each other's request.
             xw = XmlWriter.Create(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml", xws);
@@ -184,10 +188,6 @@ namespace MCEClassLibrary
             xw.WriteStartElement("programRecord");
             xw.WriteAttributeString("programDuration", duration);
 
-            // Values 1 to 127 are a day-of-week mask written straight into daysOfWeek; 0 and 128
-            // and above give a one-off recording. Convert.ToInt16 throws on non-numeric text or
-            // values over 32767, and the caller turns that into "false".
-            int nReptMode = Convert.ToInt16(RepeatMode); // Prevent 0 , 128 , Manual consider non-repeat
             if (nReptMode > 0 && nReptMode < 128)// Prevent 0 , 128 , Manual consider non-repeat
             {
                 xw.WriteAttributeString("daysOfWeek", RepeatMode);
@@ -233,15 +233,21 @@ namespace MCEClassLibrary
                 XmlReader xr = XmlReader.Create(fs);
 
                 ScheduleRequest sr = null;
-                // The fixed originator id "example" is used for manual requests; EPG requests use
-                // "NordeVel" plus the start time instead, which RestoreSeriesScheduleEvent relies
-                // on.
-                CreateScheduleRequestResult result = _EventSchedule.CreateScheduleRequest(xr, ConflictResolutionPolicy.Standard, "example", out sr);
+                CreateScheduleRequestResult result;
+                try
+                {
+                    // The fixed originator id "example" is used for manual requests; EPG requests use
+                    // "NordeVel" plus the start time instead, which RestoreSeriesScheduleEvent relies
+                    // on.
+                    result = _EventSchedule.CreateScheduleRequest(xr, ConflictResolutionPolicy.Standard, "example", out sr);
 
-                Trace.WriteLine("[CMCEClassLibrary] AddMCESchedule result = " + result.ToString());
-
-                xr.Close();
-                fs.Close();
+                    Trace.WriteLine("[CMCEClassLibrary] AddMCESchedule result = " + result.ToString());
+                }
+                finally
+                {
+                    xr.Close();
+                    fs.Close();
+                }
 
                 if (result == CreateScheduleRequestResult.SucceededWithConflicts || result == CreateScheduleRequestResult.Succeeded)
                 {
@@ -369,13 +375,13 @@ namespace MCEClassLibrary
             xws.Indent = true;
             xws.IndentChars = "   ";
             xws.NewLineOnAttributes = true;
+            int nReptMode = Convert.ToInt16(RepeatMode);
             xw = XmlWriter.Create(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml", xws);
             xw.WriteStartDocument();
             xw.WriteStartElement("clickToRecord", "urn:schemas-microsoft-com:ehome:clicktorecord");
             xw.WriteStartElement("body");
             xw.WriteStartElement("programRecord");
 
-            int nReptMode = Convert.ToInt16(RepeatMode);
             // Any positive value marks a series here, with no day mask, unlike the manual request,
             // which also treats 128 and above as a one-off.
             if (nReptMode > 0)
@@ -437,8 +443,9 @@ namespace MCEClassLibrary
                 CreateScheduleRequestResult result;
                 // Looks for a cancelled occurrence of a series matching channel, start time and
                 // title; if one exists, the series is rebuilt instead of creating a duplicate
-                // request.
-                bool bIsSeriesBeenCanceled = SearchExistCanceledEventSchedule(id, StartTime, ProgramTitle, _EventSchedule);
+                // request. The forced request that the rebuild makes never looks again, so it
+                // can't find the series it has just cancelled and restore it over and over.
+                bool bIsSeriesBeenCanceled = policy != ConflictResolutionPolicy.Force && SearchExistCanceledEventSchedule(id, StartTime, ProgramTitle, _EventSchedule);
                 // "Restore a series event schedule that has been canceled" and "Create new series event schedule" are exclusive. 
                 if (bIsSeriesBeenCanceled)
                 {
@@ -480,10 +487,10 @@ namespace MCEClassLibrary
 
             foreach (ScheduleEvent se in AllEvent)
             {
-                // StartTime is parsed with the current culture and has to equal the event's start
-                // time exactly; a missing ChannelID or RequestType property throws, and the caller
-                // turns that into "false".
-                if (se.StartTime == Convert.ToDateTime(StartTime) && se.GetExtendedProperty("ChannelID").ToString() == id && "Series" == se.GetScheduleRequest().GetExtendedProperty("RequestType").ToString() && GetTitle(se) == ProgramTitle)
+                // Only a cancelled event counts. StartTime is parsed with the current culture and
+                // has to equal the event's start time exactly; a missing ChannelID or RequestType
+                // property throws, and the caller turns that into "false".
+                if (se.State == ScheduleEventStates.Cancelled && se.StartTime == Convert.ToDateTime(StartTime) && se.GetExtendedProperty("ChannelID").ToString() == id && "Series" == se.GetScheduleRequest().GetExtendedProperty("RequestType").ToString() && GetTitle(se) == ProgramTitle)
                     bIsSeriesBeenCanceled = true;
             }
             return bIsSeriesBeenCanceled;
@@ -594,14 +601,19 @@ namespace MCEClassLibrary
 
             Trace.WriteLine("[CMCEClassLibrary] Create EventSchedule OK");
 
-            // The originator id carries the start time after the eight-letter "NordeVel" prefix,
-            // which RestoreSeriesScheduleEvent later cuts back out with Substring(8).
-            result = scheduler.CreateScheduleRequest(xr, policy, "NordeVel" + StartTime, out request); //Use StartTime for identify Request
+            try
+            {
+                // The originator id carries the start time after the eight-letter "NordeVel" prefix,
+                // which RestoreSeriesScheduleEvent later cuts back out with Substring(8).
+                result = scheduler.CreateScheduleRequest(xr, policy, "NordeVel" + StartTime, out request); //Use StartTime for identify Request
 
-            Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
-
-            xr.Close();
-            fs.Close();
+                Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
+            }
+            finally
+            {
+                xr.Close();
+                fs.Close();
+            }
 
             return request;
         }
@@ -646,7 +658,8 @@ namespace MCEClassLibrary
             sr.Cancel();
             ScheduleRequest newRequest = null;
             // Recursion with Force and a fixed "1" repeat mode re-creates the series, overriding
-            // conflicts; bIsCurrentIDset is set true again when this inner call returns.
+            // conflicts and without another restore; bIsCurrentIDset is set true again when this
+            // inner call returns.
             AddMCEEpgSchedule(id, StartTime, ProgramTitle, "1", ConflictResolutionPolicy.Force, out newRequest);
             ICollection<ScheduleEvent> newSchedules = newRequest.GetScheduleEvents();
             foreach (ScheduleEvent seNew in newSchedules)
@@ -1002,12 +1015,13 @@ namespace MCEClassLibrary
                 IDictionary<string, string> callsign = linup.GetCallSigns();
 
                 ChannelLists.Clear();
-                // Lineup keys are displayed numbers mapped to service ids; the callsign lookup
-                // throws when a service has no entry, and the catch then returns the partial list.
+                // Lineup keys are displayed numbers mapped to service ids; a service with no
+                // callsign entry is taken as one with an empty callsign.
                 foreach (KeyValuePair<string, string> pair in serviceid)
                 {
                     ChannelInfo tmp = new ChannelInfo();
-                    tmp.CallSign = callsign[pair.Value];
+                    if (!callsign.TryGetValue(pair.Value, out tmp.CallSign))
+                        tmp.CallSign = String.Empty;
                     tmp.Service = pair.Value;
                     tmp.DisplayedNumber = pair.Key;
 
@@ -1206,9 +1220,9 @@ namespace MCEClassLibrary
 
                 SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
 
-                // Here the guide is filtered on scheduleentries.service, the internal identifier,
-                // not services.id, so id must be that identifier.
-                c.CommandText = "select program, starttime, endtime from scheduleentries where service='" + EscapeSql(id) + "' order by scheduleentries.starttime";
+                // id is the service id that the channel list gives (services.id), which the guide
+                // entries reach through the service's internal identifier.
+                c.CommandText = "select scheduleentries.program, scheduleentries.starttime, scheduleentries.endtime from scheduleentries, services where services.identifier = scheduleentries.service and services.id = '" + EscapeSql(id) + "' order by scheduleentries.starttime";
                 c.CommandType = CommandType.Text;
                 SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                 myDA.SelectCommand = c;
@@ -1233,7 +1247,7 @@ namespace MCEClassLibrary
 
                                 DataSet ds3 = new DataSet();
                                 SqlLiteCommand c3 = (SqlLiteCommand)conn.CreateCommand();
-                                c3.CommandText = "select virtualchannelnumber from services where identifier='" + EscapeSql(id) + "'"; // DisplayValue = VirtualChannelNumber
+                                c3.CommandText = "select virtualchannelnumber from services where id='" + EscapeSql(id) + "'"; // DisplayValue = VirtualChannelNumber
                                 c3.CommandType = CommandType.Text;
                                 myDA.SelectCommand = c3;
                                 myDA.Fill(ds3);

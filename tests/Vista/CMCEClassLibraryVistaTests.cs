@@ -48,6 +48,10 @@ namespace MCEClassLibraryTests
             Assert.True(library.GetCurrentProgramData("4", out channelNumber, out title, out startTime));
             Assert.Equal(new[] { "8", "Say \"Hi\"", UtcAt(Records.GuideStart(2, 4, 0)) }, new[] { channelNumber, title, startTime });
             Assert.False(library.GetCurrentProgramData("5", out channelNumber, out title, out startTime));
+
+            Host.UpdateGuide("update services set id = identifier + 40");
+            Assert.True(library.GetCurrentProgramData("44", out channelNumber, out title, out startTime));
+            Assert.Equal(new[] { "8", "Say \"Hi\"" }, new[] { channelNumber, title });
         }
 
         [Fact]
