@@ -87,6 +87,9 @@ namespace MCEClassLibraryTests
             Assert.Equal(new[] { "IsOccurring", "WillOccur" }, schedules.Select(s => s[6]));
             Assert.Equal(new[] { "ONE", "NEWSHD" }, schedules.Select(s => s[0]));
             Assert.Equal(new[] { "Morning News", "Morning News" }, schedules.Select(s => s[3]));
+
+            Host.UpdateGuide("update servicelineups set isavailable = 0 where service = 4");
+            Assert.Equal("ONE", Schedules()[0][0]);
         }
 
         [Fact]

@@ -116,6 +116,9 @@ namespace MCEClassLibrary
             // The same path is written by both XML builders and read by the schedulers, so all of
             // them must keep using the same file name.
             String BackupDestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData ) + "\\NordeVel\\NordeVel Live\\example.xml";
+            // Convert.ToInt32 throws on non-numeric text. Only values 1..127 add daysOfWeek and
+            // isRecurring; 0, negative values and values above 127 produce a one-off recording.
+            int irepeatMode = Convert.ToInt32(repeatMode);
             XmlWriter writer = XmlWriter.Create(BackupDestinationPath, settings);
 
             writer.WriteStartDocument();
@@ -124,9 +127,6 @@ namespace MCEClassLibrary
             //manual recording
             writer.WriteStartElement("programRecord");
             writer.WriteAttributeString("programDuration", duration);
-            // Convert.ToInt32 throws on non-numeric text. Only values 1..127 add daysOfWeek and
-            // isRecurring; 0, negative values and values above 127 produce a one-off recording.
-            int irepeatMode = Convert.ToInt32(repeatMode);
             if ((irepeatMode > 0) && (irepeatMode <= 127))
             {
                 writer.WriteAttributeString("daysOfWeek", repeatMode);
@@ -292,6 +292,9 @@ namespace MCEClassLibrary
             settings.NewLineOnAttributes = true;
 
             String BackupDestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml";
+            // ToInt16 throws for values outside -32768..32767. Any positive value only sets
+            // isRecurring, with no day mask.
+            int irepeatMode = System.Convert.ToInt16(RepeatMode);
             XmlWriter writer = XmlWriter.Create(BackupDestinationPath, settings);
 
             writer.WriteStartDocument();
@@ -299,9 +302,6 @@ namespace MCEClassLibrary
             writer.WriteStartElement("body");
             //epg recording (programRecord)
             writer.WriteStartElement("programRecord");
-            // ToInt16 throws for values outside -32768..32767. Any positive value only sets
-            // isRecurring, with no day mask.
-            int irepeatMode = System.Convert.ToInt16(RepeatMode);
             if (irepeatMode > 0)
             {
                 writer.WriteAttributeString("isRecurring", "true");
@@ -1177,9 +1177,9 @@ namespace MCEClassLibrary
                 ChannelInfo channelInfo = new ChannelInfo();
                 channelInfo.ChannelNumber = pair.Key;
                 channelInfo.ServiceId = pair.Value;
-                // Every service id from the lineup must also appear in the call-sign map, or the
-                // indexer throws KeyNotFoundException.
-                channelInfo.CallSign = callSigns[pair.Value];
+                // A service id with no entry in the call-sign map keeps an empty call sign.
+                if (!callSigns.TryGetValue(pair.Value, out channelInfo.CallSign))
+                    channelInfo.CallSign = string.Empty;
 
                 channelInfos.Add(channelInfo);
             }
@@ -1194,9 +1194,8 @@ namespace MCEClassLibrary
             IDictionary<string, string> callSigns = eLineup.GetCallSigns();
             IDictionary<string, string> serviceIds = eLineup.GetServiceIds();
 
-            // The dictionary indexer throws for an unknown service id rather than returning null,
-            // so that failure surfaces as an exception instead of a null result.
-            if (callSigns[serviceId] != null)
+            // An unknown service id, one no longer in the lineup, gives null.
+            if (callSigns.ContainsKey(serviceId) && callSigns[serviceId] != null)
             {
                 ChannelInfo channelInfo = new ChannelInfo();
                 channelInfo.ServiceId = serviceId;
