@@ -133,18 +133,18 @@ namespace MCEClassLibrary
                 // Starts true and turns false as soon as another event of the same request is
                 // still live; true means the event being deleted is the last live one, so the
                 // whole request is cancelled and not just the event.
-                Boolean bIsIresjButNeedDelete = true; //If schedule is Irsj ,then need to cancel whole schedule not schedule event only
+                Boolean bIsLastLiveEvent = true;
                 foreach (ScheduleEvent se in request.GetScheduleEvents())
                 {
                     // Aborted and Cancelled siblings don't count as live, and the target event
                     // itself is excluded by id.
                     if (se.State != ScheduleEventStates.Aborted && se.State != ScheduleEventStates.Cancelled && se.Id != schedule.Id)
                     {
-                        bIsIresjButNeedDelete = false;
+                        bIsLastLiveEvent = false;
                     }
                 }
 
-                if (bIsIresjButNeedDelete == true)
+                if (bIsLastLiveEvent == true)
                 {
                     Trace.WriteLine("[CMCEClassLibrary] DeleteMCESchedule - whole series is deleted");
                     request.Cancel(); // Delete whole schedule here
@@ -166,7 +166,7 @@ namespace MCEClassLibrary
             return true;
         }
 
-        static void CreateMenualRecordRequestXML(string id, string StartTime, string duration, string RepeatMode)
+        static void CreateManualRecordRequestXML(string id, string StartTime, string duration, string RepeatMode)
         {
             Trace.WriteLine("[CMCEClassLibrary] AddMCESchedule " + id + " " + StartTime + " " + duration);
 
@@ -225,7 +225,7 @@ namespace MCEClassLibrary
 
             try
             {
-                CreateMenualRecordRequestXML(id, StartTime, duration, RepeatMode);
+                CreateManualRecordRequestXML(id, StartTime, duration, RepeatMode);
 
                 Trace.WriteLine("[CMCEClassLibrary] new FileStream");
                 FileStream fs = new FileStream(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml", FileMode.Open, FileAccess.Read);
@@ -253,7 +253,6 @@ namespace MCEClassLibrary
                 {
                     SqlLiteConnection conn = new SqlLiteConnection();
                     Microsoft.Ehome.Epg.Guide.Initialize();
-                    String temp = Microsoft.Ehome.Epg.Guide.CurrentEPG;
 
                     RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
                     string currentEpg = (string)regKey.GetValue("currentEpg");
@@ -274,7 +273,7 @@ namespace MCEClassLibrary
                         ICollection<ScheduleEvent> ceList = se.GetConflictingScheduleEvents();
                         foreach (ScheduleEvent conflict in ceList)
                         {
-                            String strConflictID = conflict.GetExtendedProperty("ServiceID").ToString();
+                            String strServiceID = conflict.GetExtendedProperty("ServiceID").ToString();
                             String strTitle = GetTitle(conflict);
                             if (strTitle == "")
                                 strTitle = " ";
@@ -289,7 +288,7 @@ namespace MCEClassLibrary
 
                             DataSet resultdata = new DataSet();
                             SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
-                            c.CommandText = "select callsign from services where id='" + EscapeSql(strConflictID) + "'";
+                            c.CommandText = "select callsign from services where id='" + EscapeSql(strServiceID) + "'";
                             c.CommandType = CommandType.Text;
                             SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                             myDA.SelectCommand = c;
@@ -297,10 +296,7 @@ namespace MCEClassLibrary
 
                             // Falls back to virtualchannelnumber when no callsign row is found or
                             // the first one is empty.
-                            resultdata = GetCallsignFromChannelNumber(conn, strConflictID, resultdata, myDA);
-
-                            DateTime StartTimeTemp = conflict.StartTime;
-                            DateTime EndTimeTemp = conflict.EndTime;
+                            resultdata = GetCallsignFromChannelNumber(conn, strServiceID, resultdata, myDA);
 
                             foreach (DataRow drr in resultdata.Tables[0].Rows)
                             {
@@ -308,8 +304,8 @@ namespace MCEClassLibrary
                                 // local FILETIME ticks, title, description and event id, ending
                                 // with ';'.
                                 strConflictSIDs += "\"" + drr[0].ToString() + "\",\""
-                                                        + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                        + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                        + conflict.StartTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                        + conflict.EndTime.ToLocalTime().ToFileTime().ToString() + "\",\""
                                                         + strTitle + "\",\""
                                                         + strDescription + "\",\""
                                                         + conflict.Id + "\";";
@@ -498,10 +494,8 @@ namespace MCEClassLibrary
 
         private string ReCheckScheduleConflict(ScheduleRequest request, CreateScheduleRequestResult result)
         {
-            string strResult = "";
             SqlLiteConnection conn = new SqlLiteConnection();
             Microsoft.Ehome.Epg.Guide.Initialize();
-            String temp = Microsoft.Ehome.Epg.Guide.CurrentEPG;
 
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
             string currentEpg = (string)regKey.GetValue("currentEpg");
@@ -528,7 +522,7 @@ namespace MCEClassLibrary
                 ICollection<ScheduleEvent> ceList = se.GetConflictingScheduleEvents();
                 foreach (ScheduleEvent conflict in ceList)
                 {
-                    String strConflictID = conflict.GetExtendedProperty("ServiceID").ToString();
+                    String strServiceID = conflict.GetExtendedProperty("ServiceID").ToString();
                     String strTitle = GetTitle(conflict);
                     if (strTitle == "")
                         strTitle = " ";
@@ -540,22 +534,19 @@ namespace MCEClassLibrary
 
                     DataSet resultdata = new DataSet();
                     SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
-                    c.CommandText = "select callsign from services where id='" + EscapeSql(strConflictID) + "'";
+                    c.CommandText = "select callsign from services where id='" + EscapeSql(strServiceID) + "'";
                     c.CommandType = CommandType.Text;
                     SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                     myDA.SelectCommand = c;
                     myDA.Fill(resultdata);
 
-                    resultdata = GetCallsignFromChannelNumber(conn, strConflictID, resultdata, myDA);
-
-                    DateTime StartTimeTemp = conflict.StartTime;
-                    DateTime EndTimeTemp = conflict.EndTime;
+                    resultdata = GetCallsignFromChannelNumber(conn, strServiceID, resultdata, myDA);
 
                     foreach (DataRow drr in resultdata.Tables[0].Rows)
                     {
                         strConflictSIDs += "\"" + drr[0].ToString() + "\",\""
-                                                + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + conflict.StartTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + conflict.EndTime.ToLocalTime().ToFileTime().ToString() + "\",\""
                                                 + strTitle + "\",\""
                                                 + strDescription + "\",\""
                                                 + conflict.Id + "\";";
@@ -588,8 +579,7 @@ namespace MCEClassLibrary
 
                 Trace.WriteLine("[CMCEClassLibrary] LiveStreaming 1");
             }
-            strResult = strConflictSIDs;
-            return strResult;
+            return strConflictSIDs;
         }
 
         private static ScheduleRequest CreateScheduleRequest(string id, string StartTime, string ProgramTitle, string RepeatMode, ConflictResolutionPolicy policy, ScheduleRequest request, EventSchedule scheduler, out CreateScheduleRequestResult result)
@@ -641,16 +631,16 @@ namespace MCEClassLibrary
                     break;
                 }
             }
-            ICollection<ScheduleEvent> oringinalschedules = sr.GetScheduleEvents();
-            // Despite the name, this collects the cancelled events of the old series so the same
-            // dates can be cancelled again in the new one.
-            IList<ScheduleEvent> uncancelledOriginalschedules = new List<ScheduleEvent>();
-             uncancelledOriginalschedules.Clear();
-            foreach (ScheduleEvent se in oringinalschedules)
+            ICollection<ScheduleEvent> originalSchedules = sr.GetScheduleEvents();
+            // This collects the cancelled events of the old series so the same dates can be
+            // cancelled again in the new one.
+            IList<ScheduleEvent> cancelledOriginalSchedules = new List<ScheduleEvent>();
+             cancelledOriginalSchedules.Clear();
+            foreach (ScheduleEvent se in originalSchedules)
             {
                 if (se.State == ScheduleEventStates.Cancelled)
                 {
-                    uncancelledOriginalschedules.Add(se);
+                    cancelledOriginalSchedules.Add(se);
                 }
             }
             // The old request is cancelled before the new one is made, so a failure in between
@@ -664,7 +654,7 @@ namespace MCEClassLibrary
             ICollection<ScheduleEvent> newSchedules = newRequest.GetScheduleEvents();
             foreach (ScheduleEvent seNew in newSchedules)
             {
-                foreach (ScheduleEvent se in uncancelledOriginalschedules)
+                foreach (ScheduleEvent se in cancelledOriginalSchedules)
                 {
                     // Occurrences the user had cancelled are cancelled again, except the one being
                     // restored, which stays scheduled.
@@ -712,8 +702,8 @@ namespace MCEClassLibrary
             {
                 foreach (DataRow drr in ds.Tables[0].Rows)
                 {
-                    DateTime pauseT = (DateTime)drr[1];
-                    if (pauseT == StartTime)
+                    DateTime entryStartTime = (DateTime)drr[1];
+                    if (entryStartTime == StartTime)
                     {
                         strResult = drr[0].ToString();
                         break;
@@ -753,8 +743,8 @@ namespace MCEClassLibrary
             {
                 foreach (DataRow drr in ds.Tables[0].Rows)
                 {
-                    DateTime pauseT = (DateTime)drr[1];
-                    if (pauseT == StartTime)
+                    DateTime entryStartTime = (DateTime)drr[1];
+                    if (entryStartTime == StartTime)
                     {
                         strResult = drr[0].ToString();
                         break;
@@ -794,7 +784,6 @@ namespace MCEClassLibrary
 
                 SqlLiteConnection conn = new SqlLiteConnection();
                 Microsoft.Ehome.Epg.Guide.Initialize();
-                String temp = Microsoft.Ehome.Epg.Guide.CurrentEPG;
 
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
                 string currentEpg = (string)regKey.GetValue("currentEpg");
@@ -814,7 +803,7 @@ namespace MCEClassLibrary
                     // get the cached schedule event info
                     if (!CachedScheduleEvents.ContainsKey(se.Id))
                     {
-                        String strConflictID = se.GetExtendedProperty("ServiceID").ToString();
+                        String strServiceID = se.GetExtendedProperty("ServiceID").ToString();
                         String strTitle = GetTitle(se);
                         if (strTitle == "")
                             strTitle = " ";
@@ -826,24 +815,21 @@ namespace MCEClassLibrary
 
                         DataSet resultdata = new DataSet();
                         SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
-                        c.CommandText = "select callsign from services where id='" + EscapeSql(strConflictID) + "'";
+                        c.CommandText = "select callsign from services where id='" + EscapeSql(strServiceID) + "'";
                         c.CommandType = CommandType.Text;
                         SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                         myDA.SelectCommand = c;
                         myDA.Fill(resultdata);
 
-                        resultdata = GetCallsignFromChannelNumber(conn, strConflictID, resultdata, myDA);
-
-                        DateTime StartTimeTemp = se.StartTime;
-                        DateTime EndTimeTemp = se.EndTime;
+                        resultdata = GetCallsignFromChannelNumber(conn, strServiceID, resultdata, myDA);
 
                         // Real UTC time must concern Timezone(ToLocalTime()) on calculate
 
                         string schedulestatus = "";
-                        string strConflictSIDs = "";
+                        string strCallSign = "";
                         foreach (DataRow drr in resultdata.Tables[0].Rows)
                         {
-                            strConflictSIDs = drr[0].ToString();
+                            strCallSign = drr[0].ToString();
                             // Scheduled maps to IsOccurring and Requested to WillOccur; the status
                             // stays empty when no callsign or channel number row is found.
                             if (se.State == ScheduleEventStates.Scheduled)
@@ -855,9 +841,9 @@ namespace MCEClassLibrary
                                 schedulestatus = "WillOccur";
                             }
                         }
-                        CachedScheduleEvents[se.Id] = "\"" + strConflictSIDs + "\",\""
-                                                + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
+                        CachedScheduleEvents[se.Id] = "\"" + strCallSign + "\",\""
+                                                + se.StartTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + se.EndTime.ToLocalTime().ToFileTime().ToString() + "\",\""
                                                 + strTitle + "\",\""
                                                 + strDescription + "\",\""
                                                 + se.Id + "\",\""
@@ -889,7 +875,6 @@ namespace MCEClassLibrary
                 DataSet ds = new DataSet();
                 SqlLiteConnection conn = new SqlLiteConnection();
                 Microsoft.Ehome.Epg.Guide.Initialize();
-                String temp = Microsoft.Ehome.Epg.Guide.CurrentEPG;
 
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
                 string currentEpg = (string)regKey.GetValue("currentEpg");
@@ -910,14 +895,14 @@ namespace MCEClassLibrary
                 {
                     if (drr[0].ToString().Trim() != String.Empty)
                     {
-                        DateTime StartTimeTemp = (DateTime)drr[1];
-                        DateTime EndTimeTemp = (DateTime)drr[2];
+                        DateTime startTime = (DateTime)drr[1];
+                        DateTime endTime = (DateTime)drr[2];
 
                         // Subtracting 116444736000000000 (the FILETIME of 1970-01-01) and dividing
                         // by 10^7 gives Unix seconds of the local time; for example
                         // 116444772000000000 gives 3600.
-                        Int64 startSec = (StartTimeTemp.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
-                        Int64 endSec = (EndTimeTemp.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
+                        Int64 startSec = (startTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
+                        Int64 endSec = (endTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
                         Int64 requestStart = Convert.ToInt64(StartTime);
                         Int64 requestEnd = Convert.ToInt64(EndTime);
 
@@ -974,15 +959,15 @@ namespace MCEClassLibrary
                                 if (strDescription == "")
                                     strDescription = " ";
 
-                                String strEposide = drr1[2].ToString();
-                                strEposide = strEposide.Replace("\"", "\"\"\"");
-                                if (strEposide == "")
-                                    strEposide = " ";
+                                String strEpisodeTitle = drr1[2].ToString();
+                                strEpisodeTitle = strEpisodeTitle.Replace("\"", "\"\"\"");
+                                if (strEpisodeTitle == "")
+                                    strEpisodeTitle = " ";
 
                                 Programs += "\"" + strTitle + "\",\""
-                                                + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                + strDescription + "\",\"" + strEposide + "\",\"" + genre + "\";";
+                                                + startTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + endTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + strDescription + "\",\"" + strEpisodeTitle + "\",\"" + genre + "\";";
                             }
                         }
                     }
@@ -1010,31 +995,31 @@ namespace MCEClassLibrary
             try
             {
 
-                Lineup linup = new Lineup();
-                IDictionary<string, string> serviceid = linup.GetServiceIds();
-                IDictionary<string, string> callsign = linup.GetCallSigns();
+                Lineup lineup = new Lineup();
+                IDictionary<string, string> serviceid = lineup.GetServiceIds();
+                IDictionary<string, string> callsign = lineup.GetCallSigns();
 
                 ChannelLists.Clear();
                 // Lineup keys are displayed numbers mapped to service ids; a service with no
                 // callsign entry is taken as one with an empty callsign.
                 foreach (KeyValuePair<string, string> pair in serviceid)
                 {
-                    ChannelInfo tmp = new ChannelInfo();
-                    if (!callsign.TryGetValue(pair.Value, out tmp.CallSign))
-                        tmp.CallSign = String.Empty;
-                    tmp.Service = pair.Value;
-                    tmp.DisplayedNumber = pair.Key;
+                    ChannelInfo channel = new ChannelInfo();
+                    if (!callsign.TryGetValue(pair.Value, out channel.CallSign))
+                        channel.CallSign = String.Empty;
+                    channel.Service = pair.Value;
+                    channel.DisplayedNumber = pair.Key;
 
                     // A missing callsign is replaced by the displayed number, so the first field
                     // is never empty unless both are.
-                    if (tmp.CallSign == String.Empty)
+                    if (channel.CallSign == String.Empty)
                     {
-                        if (tmp.DisplayedNumber != String.Empty)
+                        if (channel.DisplayedNumber != String.Empty)
                         {
-                            tmp.CallSign = tmp.DisplayedNumber;
+                            channel.CallSign = channel.DisplayedNumber;
                         }
                     }
-                    ChannelLists.Add(tmp);
+                    ChannelLists.Add(channel);
                 }
 
                 for (int i = 0; i < ChannelLists.Count; i++)
@@ -1135,10 +1120,10 @@ namespace MCEClassLibrary
                 }// even we failed to schedule again.
                 // If the second try also conflicts, the path of whatever is already recording is
                 // published and the waiting side is signalled to use it.
-                string recordingscheduleidexpectedtocancel = GetRecordingScheduleId();
-                if (recordingscheduleidexpectedtocancel != "")
+                string recordingScheduleId = GetRecordingScheduleId();
+                if (recordingScheduleId != "")
                 {
-                    string fileName = GetScheduleRecordPath(recordingscheduleidexpectedtocancel);
+                    string fileName = GetScheduleRecordPath(recordingScheduleId);
                     if (fileName != "")
                     {
                         RegistryKey regKey4 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
@@ -1174,13 +1159,13 @@ namespace MCEClassLibrary
             DateTime dtEnd = dtNow.AddDays(fEPGRange);
             ICollection<ScheduleEvent> iScheduleEvents = _EventSchedule.GetScheduleEvents(dtNow, dtEnd, ScheduleEventStates.Requested);
             DateTime nearestStartTime = DateTime.MinValue;
-            ScheduleEvent nearestScheduleEvents = null;
+            ScheduleEvent nearestScheduleEvent = null;
 
             foreach (ScheduleEvent se in iScheduleEvents)
             {
                 if (nearestStartTime == DateTime.MinValue)
                 {
-                    nearestScheduleEvents = se;
+                    nearestScheduleEvent = se;
                     nearestStartTime = se.StartTime;
                 }
                 // Keeps the earliest start; the first event is both the seed and the first
@@ -1188,12 +1173,12 @@ namespace MCEClassLibrary
                 int result = DateTime.Compare(nearestStartTime, se.StartTime);
                 if (result > 0)
                 {
-                    nearestScheduleEvents = se;
+                    nearestScheduleEvent = se;
                     nearestStartTime = se.StartTime;
                 }
             }
 
-            return nearestScheduleEvents;
+            return nearestScheduleEvent;
         }
 
         public bool GetCurrentProgramData(string id, out string ProgramId, out string ProgramTitle, out string ProgramTime)
@@ -1209,7 +1194,6 @@ namespace MCEClassLibrary
                 DataSet ds = new DataSet();
                 SqlLiteConnection conn = new SqlLiteConnection();
                 Microsoft.Ehome.Epg.Guide.Initialize();
-                String temp = Microsoft.Ehome.Epg.Guide.CurrentEPG;
 
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
                 string currentEpg = (string)regKey.GetValue("currentEpg");
@@ -1306,12 +1290,11 @@ namespace MCEClassLibrary
                 return resultpath;
             
             Trace.WriteLine("[CMCEClassLibrary] GetScheduleRecordPath 2");
-            ScheduleEvent se0 = _EventSchedule.GetScheduleEventWithId(id);
+            ScheduleEvent se = _EventSchedule.GetScheduleEventWithId(id);
 
             Trace.WriteLine("[CMCEClassLibrary] GetScheduleRecordPath 3");
             // Throws if the id is no longer known or has no FileName property.
-            String filename = se0.GetExtendedProperty("FileName").ToString();
-            resultpath = filename;
+            resultpath = se.GetExtendedProperty("FileName").ToString();
 
             return resultpath;
         }
@@ -1329,7 +1312,7 @@ namespace MCEClassLibrary
             string returnPath = "";
             DateTime dtStart, dtEnd;
             ICollection<ScheduleEvent> iScheduleEvents;
-            ScheduleEvent nearestScheduleEvents;
+            ScheduleEvent nearestScheduleEvent;
            
             try
             {
@@ -1337,7 +1320,7 @@ namespace MCEClassLibrary
                 dtEnd = dtStart.AddDays(fEPGRange);
 
                 iScheduleEvents = null;
-                nearestScheduleEvents = null;
+                nearestScheduleEvent = null;
 
                 Trace.WriteLine("[CMCEClassLibrary] GetApproachingSchedule CurrentRecord == " + CurrentRecord);
                 // With no live-TV recording of its own, a running recording is reported with
@@ -1348,9 +1331,9 @@ namespace MCEClassLibrary
                     iScheduleEvents = _EventSchedule.GetScheduleEvents(dtStart, dtEnd, ScheduleEventStates.Scheduled);
                     foreach (ScheduleEvent se in iScheduleEvents)
                     {
-                        nearestScheduleEvents = se;
+                        nearestScheduleEvent = se;
                     }
-                    if (nearestScheduleEvents != null)
+                    if (nearestScheduleEvent != null)
                     {
                         SqlLiteConnection conn = new SqlLiteConnection();
                         Microsoft.Ehome.Epg.Guide.Initialize();
@@ -1362,37 +1345,34 @@ namespace MCEClassLibrary
                         conn.Init(currentEpg.ToString(), true);
                         conn.Open();
 
-                        String strConflictID = nearestScheduleEvents.GetExtendedProperty("ServiceID").ToString();
-                        String strTitle = GetTitle(nearestScheduleEvents);
+                        String strServiceID = nearestScheduleEvent.GetExtendedProperty("ServiceID").ToString();
+                        String strTitle = GetTitle(nearestScheduleEvent);
                         if (strTitle == "")
                             strTitle = " ";
                         strTitle = strTitle.Replace("\"", "\"\"\"");
-                        String strDescription = GetDescription(nearestScheduleEvents);
+                        String strDescription = GetDescription(nearestScheduleEvent);
                         if (strDescription == "")
                             strDescription = " ";
                         strDescription = strDescription.Replace("\"", "\"\"\"");
 
                         DataSet resultdata = new DataSet();
                         SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
-                        c.CommandText = "select callsign from services where id='" + EscapeSql(strConflictID) + "'";
+                        c.CommandText = "select callsign from services where id='" + EscapeSql(strServiceID) + "'";
                         c.CommandType = CommandType.Text;
                         SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                         myDA.SelectCommand = c;
                         myDA.Fill(resultdata);
 
-                        resultdata = GetCallsignFromChannelNumber(conn, strConflictID, resultdata, myDA);
-
-                        DateTime StartTimeTemp = nearestScheduleEvents.StartTime;
-                        DateTime EndTimeTemp = nearestScheduleEvents.EndTime;
+                        resultdata = GetCallsignFromChannelNumber(conn, strServiceID, resultdata, myDA);
 
                         foreach (DataRow drr in resultdata.Tables[0].Rows)
                         {
                             returnPath += "\"" + drr[0].ToString() + "\",\""
-                                                    + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                    + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                    + nearestScheduleEvent.StartTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                    + nearestScheduleEvent.EndTime.ToLocalTime().ToFileTime().ToString() + "\",\""
                                                     + strTitle + "\",\""
                                                     + strDescription + "\",\""
-                                                    + nearestScheduleEvents.Id;
+                                                    + nearestScheduleEvent.Id;
                         }
                         Trace.WriteLine("[CMCEClassLibrary] GetApproachingSchedule use now " + returnPath);
                         if (returnPath != "")
@@ -1404,7 +1384,7 @@ namespace MCEClassLibrary
                 }
 
                 iScheduleEvents = _EventSchedule.GetScheduleEvents(dtStart, dtEnd, ScheduleEventStates.Requested);
-                nearestScheduleEvents = null;
+                nearestScheduleEvent = null;
 
                 foreach (ScheduleEvent se in iScheduleEvents)
                 {
@@ -1412,26 +1392,26 @@ namespace MCEClassLibrary
                     // interrupt it.
                     if (se.Id == CurrentRecord)
                         continue;
-                    if (nearestScheduleEvents == null)
+                    if (nearestScheduleEvent == null)
                     {
-                        nearestScheduleEvents = se;
+                        nearestScheduleEvent = se;
                     }
                     else
                     {
-                        int result = DateTime.Compare(nearestScheduleEvents.StartTime, se.StartTime);
+                        int result = DateTime.Compare(nearestScheduleEvent.StartTime, se.StartTime);
                         if (result > 0)
                         {
-                            nearestScheduleEvents = se;
+                            nearestScheduleEvent = se;
                         }
                     }
                 }
 
-                if (nearestScheduleEvents == null)
+                if (nearestScheduleEvent == null)
                 {
                     return "";
                 }
 
-                Int64 minutes = nearestScheduleEvents.StartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks;
+                Int64 minutes = nearestScheduleEvent.StartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks;
                 minutes = minutes / (10 * 1000000 * 60);
 
                 // Only a requested recording starting within two minutes (or already overdue) is
@@ -1448,37 +1428,34 @@ namespace MCEClassLibrary
                     conn.Init(currentEpg.ToString(), true);
                     conn.Open();
 
-                    String strConflictID = nearestScheduleEvents.GetExtendedProperty("ServiceID").ToString();
-                    String strTitle = GetTitle(nearestScheduleEvents);
+                    String strServiceID = nearestScheduleEvent.GetExtendedProperty("ServiceID").ToString();
+                    String strTitle = GetTitle(nearestScheduleEvent);
                     if (strTitle == "")
                         strTitle = " ";
                     strTitle = strTitle.Replace("\"", "\"\"\"");
-                    String strDescription = GetDescription(nearestScheduleEvents);
+                    String strDescription = GetDescription(nearestScheduleEvent);
                     if (strDescription == "")
                         strDescription = " ";
                     strDescription = strDescription.Replace("\"", "\"\"\"");
 
                     DataSet resultdata = new DataSet();
                     SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
-                    c.CommandText = "select callsign from services where id='" + EscapeSql(strConflictID) + "'";
+                    c.CommandText = "select callsign from services where id='" + EscapeSql(strServiceID) + "'";
                     c.CommandType = CommandType.Text;
                     SqlLiteDataAdapter myDA = new SqlLiteDataAdapter();
                     myDA.SelectCommand = c;
                     myDA.Fill(resultdata);
 
-                    resultdata = GetCallsignFromChannelNumber(conn, strConflictID, resultdata, myDA);
-
-                    DateTime StartTimeTemp = nearestScheduleEvents.StartTime;
-                    DateTime EndTimeTemp = nearestScheduleEvents.EndTime;
+                    resultdata = GetCallsignFromChannelNumber(conn, strServiceID, resultdata, myDA);
 
                     foreach (DataRow drr in resultdata.Tables[0].Rows)
                     {
                         returnPath += "\"" + drr[0].ToString() + "\",\""
-                                                + StartTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
-                                                + EndTimeTemp.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + nearestScheduleEvent.StartTime.ToLocalTime().ToFileTime().ToString() + "\",\""
+                                                + nearestScheduleEvent.EndTime.ToLocalTime().ToFileTime().ToString() + "\",\""
                                                 + strTitle + "\",\""
                                                 + strDescription + "\",\""
-                                                + nearestScheduleEvents.Id;
+                                                + nearestScheduleEvent.Id;
                     }
                     conn.Close();
 
@@ -1502,14 +1479,14 @@ namespace MCEClassLibrary
             // empty first value.
             if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0 || ds.Tables[0].Rows[0][0].ToString() == "")
             {
-                SqlLiteCommand c5 = (SqlLiteCommand)conn.CreateCommand();
-                c5.CommandText = "select virtualchannelnumber from services where id='" + EscapeSql(strSid) + "'";
-                c5.CommandType = CommandType.Text;
-                adapter.SelectCommand = c5;
+                SqlLiteCommand c = (SqlLiteCommand)conn.CreateCommand();
+                c.CommandText = "select virtualchannelnumber from services where id='" + EscapeSql(strSid) + "'";
+                c.CommandType = CommandType.Text;
+                adapter.SelectCommand = c;
 
-                DataSet resultdata5 = new DataSet();
-                adapter.Fill(resultdata5);
-                ds = resultdata5;
+                DataSet resultdata = new DataSet();
+                adapter.Fill(resultdata);
+                ds = resultdata;
             }
             return ds;
         }
