@@ -178,9 +178,9 @@ namespace MCEClassLibraryXP
                     if (RecordingScheduleItem == null || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_CANCELLED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_COMPLETED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_COMPLETED || RecordingScheduleItem.State == DVRSTATE.SCHEDULE_RECORDING_FAILED)
                     {
                         bIsRecording = false;
-                        RegistryKey strLiveStreaming = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        strLiveStreaming.SetValue("LiveStreaming", "0");
-                        strLiveStreaming.Close();
+                        RegistryKey liveStreamingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        liveStreamingKey.SetValue("LiveStreaming", "0");
+                        liveStreamingKey.Close();
                         RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
                         regKey.SetValue("currentRecordPath", "");
                         regKey.Close();
@@ -342,17 +342,17 @@ namespace MCEClassLibraryXP
                         {
                             Trace.WriteLine("[CMCEClassLibraryXP] ClickToRecord.Submit() Conflict Start 1");
                             IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
-                            IRecordingScheduleItemsIDs RecordingScheduleItem = null;
+                            IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                             Trace.WriteLine("[CMCEClassLibraryXP] ClickToRecord.Submit() Conflict Start 2");
                             RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
                             Trace.WriteLine("[CMCEClassLibraryXP] ClickToRecord.Submit() Conflict Start 3");
                             // The states are combined as flags, so this collects pending, active
                             // and finished schedules. Any of them may match the submitted airing.
-                            RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING_COMPLETED | DVRSTATE.SCHEDULE_RECORDING_FAILED | DVRSTATE.SCHEDULE_RECORDING_OK | DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_PENDING | DVRSTATE.SCHEDULE_ON);
+                            RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING_COMPLETED | DVRSTATE.SCHEDULE_RECORDING_FAILED | DVRSTATE.SCHEDULE_RECORDING_OK | DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_PENDING | DVRSTATE.SCHEDULE_ON);
                             Trace.WriteLine("[CMCEClassLibraryXP] ClickToRecord.Submit() Conflict Start 4");
-                            for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                            for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                             {
-                                IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
+                                IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
                                 Boolean bTargetProgram = false;
                                 // A schedule item counts as part of this request only when
                                 // channel, start and end all match one of the returned program
@@ -366,8 +366,6 @@ namespace MCEClassLibraryXP
                                 }
                                 if (bTargetProgram == true)
                                 {
-                                    // Service ID
-                                    string strServiceId = ScheduleItem.ServiceID;
                                     // title
                                     string strTitle = ScheduleItem.Title;
                                     if (strTitle == "" || strTitle == null)
@@ -511,20 +509,20 @@ namespace MCEClassLibraryXP
                         try
                         {
                             IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
-                            IRecordingScheduleItemsIDs RecordingScheduleItem = null;
+                            IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                             RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
                             // Only SCHEDULE_ON items are searched here, unlike the wider state set
                             // used in AddMCESchedule.
-                            RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
+                            RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
 
-                            for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                            for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                             {
                                 // Submit may give null details; in that case no records are
                                 // produced.
                                 if (details != null)
                                 {
                                     Trace.WriteLine("[CMCEClassLibraryXP] ClickToRecord.Submit() Conflict Start details.Length=" + details.Length);
-                                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
+                                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
                                     Boolean bTargetProgram = false;
                                     for (int j = 0; j < details.Length; ++j)
                                     {
@@ -535,8 +533,6 @@ namespace MCEClassLibraryXP
                                     }
                                     if (bTargetProgram == true)
                                     {
-                                        // Service ID
-                                        string strServiceId = ScheduleItem.ServiceID;
                                         // title
                                         string strTitle = ScheduleItem.Title;
                                         if (strTitle == "" || strTitle == null)
@@ -594,17 +590,15 @@ namespace MCEClassLibraryXP
         {
             string strResult = "";
             IRecordingScheduleItems RecordingScheduleItems=null;
-            IRecordingScheduleItemsIDs RecordingScheduleItem=null;
+            IRecordingScheduleItemsIDs RecordingScheduleItemsIDs=null;
             try
             {
                 RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
-                RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING_COMPLETED | DVRSTATE.SCHEDULE_RECORDING_FAILED | DVRSTATE.SCHEDULE_RECORDING_OK | DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_PENDING | DVRSTATE.SCHEDULE_ON);
-                for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING_COMPLETED | DVRSTATE.SCHEDULE_RECORDING_FAILED | DVRSTATE.SCHEDULE_RECORDING_OK | DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_PENDING | DVRSTATE.SCHEDULE_ON);
+                for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                 {
-                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
+                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
 
-                    // Service ID
-                    string strServiceId = ScheduleItem.ServiceID;
                     // title
                     string strTitle = ScheduleItem.Title;
                     if (strTitle == "" || strTitle == null)
@@ -926,11 +920,11 @@ namespace MCEClassLibraryXP
                 strResult = AddMCESchedule(ProgramId, ProgramStartTime, strDuration, "0");
                 if (strResult == "")
                 {
-                    RegistryKey strLiveStreaming = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                    RegistryKey liveStreamingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
                     // LiveStreaming is set to 1 before confirming, then reset to 0 if no matching
                     // recording appears.
-                    strLiveStreaming.SetValue("LiveStreaming", "1");
-                    strLiveStreaming.Close();
+                    liveStreamingKey.SetValue("LiveStreaming", "1");
+                    liveStreamingKey.Close();
                     int nCount = 0;
                     bool bResult = false;
                     // Waits up to 20 seconds, checking once a second, for the recorder to start a
@@ -943,9 +937,9 @@ namespace MCEClassLibraryXP
                     }
                     if (bResult == false)
                     {
-                        RegistryKey strRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        strRegKey.SetValue("LiveStreaming", "0");
-                        strRegKey.Close();
+                        RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        regKey.SetValue("LiveStreaming", "0");
+                        regKey.Close();
                         return false;
                     }
                     CurrentRecord = GetRecordingScheduleId();
@@ -959,11 +953,11 @@ namespace MCEClassLibraryXP
                 {
                     // A non-empty result other than "false" means the request conflicted. The
                     // recording is retried, shortened to end before the nearest upcoming schedule.
-                    IRecordingScheduleItem nSchedule = GetNearestScheduleEvent();
+                    IRecordingScheduleItem nearestSchedule = GetNearestScheduleEvent();
                     long nTimeGap = 30;
-                    if (nSchedule != null)
+                    if (nearestSchedule != null)
                     {
-                        nTimeGap = nSchedule.StartTimeTicks;
+                        nTimeGap = nearestSchedule.StartTimeTicks;
                         nTimeGap = nTimeGap - DateTime.Now.ToUniversalTime().Ticks;
                         // 600000000 ticks is one minute. For example, a schedule 90.5 minutes away
                         // gives a gap of 90, because integer division rounds down. With no
@@ -983,9 +977,9 @@ namespace MCEClassLibraryXP
                     strResult = AddMCESchedule(ProgramId, ProgramStartTime, strDuration, "0");
                     if (strResult == "")
                     {
-                        RegistryKey strLiveStreaming = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        strLiveStreaming.SetValue("LiveStreaming", "1");
-                        strLiveStreaming.Close();
+                        RegistryKey liveStreamingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        liveStreamingKey.SetValue("LiveStreaming", "1");
+                        liveStreamingKey.Close();
                         int nCount = 0;
                         bool bResult = false;
                         while (!bResult && nCount < 20)
@@ -996,9 +990,9 @@ namespace MCEClassLibraryXP
                         }
                         if (bResult == false)
                         {
-                            RegistryKey strRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                            strRegKey.SetValue("LiveStreaming", "0");
-                            strRegKey.Close();
+                            RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                            regKey.SetValue("LiveStreaming", "0");
+                            regKey.Close();
                             return false;
                         }
                         CurrentRecord = GetRecordingScheduleId();
@@ -1013,9 +1007,9 @@ namespace MCEClassLibraryXP
                     recordingKey.Close();
                     if (!string.IsNullOrEmpty(strRecordingPath))
                     {
-                        RegistryKey strRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        strRegKey.SetValue("LiveStreaming", "0");
-                        strRegKey.Close();
+                        RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        regKey.SetValue("LiveStreaming", "0");
+                        regKey.Close();
                         SetEvent(MCENextScheduleEvent);
                         return true;
                     }
@@ -1037,21 +1031,21 @@ namespace MCEClassLibraryXP
         private IRecordingScheduleItem GetNearestScheduleEvent()
         {
             IRecordingScheduleItems RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
-            IRecordingScheduleItemsIDs RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
-            IRecordingScheduleItem nSchedule = null;
-            for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+            IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
+            IRecordingScheduleItem nearestSchedule = null;
+            for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
             {
-                IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
-                if (nSchedule == null)
+                IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
+                if (nearestSchedule == null)
                 {
-                    nSchedule = ScheduleItem;
+                    nearestSchedule = ScheduleItem;
                 }
-                else if (ScheduleItem.StartTime < nSchedule.StartTime)
+                else if (ScheduleItem.StartTime < nearestSchedule.StartTime)
                 {
-                    nSchedule = ScheduleItem;
+                    nearestSchedule = ScheduleItem;
                 }
             }
-            return nSchedule;
+            return nearestSchedule;
         }
 
         /// <summary>
@@ -1111,7 +1105,7 @@ namespace MCEClassLibraryXP
                         adapters.Fill(dataSets);
                         // Throws if the service has no row. The exception is not caught here.
                         DataRow dsRow1 = dataSets.Tables[0].Rows[0];
-                        ProgramId = (string)dsRow1[0].ToString();
+                        ProgramId = dsRow1[0].ToString();
                         // If several entries cover now, the last one with a title found wins.
                         foreach (DataRow dsRow1x in dataSet.Tables[0].Rows)
                         {
@@ -1142,10 +1136,8 @@ namespace MCEClassLibraryXP
             DataSet dataSet1 = new DataSet();
 
             SqlLiteConnection connection = new SqlLiteConnection(); 
-            // The value read from Guide.CurrentEPG is not used further; the database path still
-            // comes from the registry.
+            // The database path comes from the registry, not from Guide.CurrentEPG.
             Guide.Initialize();
-            string temp = Guide.CurrentEPG;
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Media Center\Service\EPG");
             string currentEpg = (string)regKey.GetValue("currentEpg");
             regKey.Close();
@@ -1185,7 +1177,7 @@ namespace MCEClassLibraryXP
                         adapters.SelectCommand = commands;
                         adapters.Fill(dataSets);
                         DataRow dsRow1 = dataSets.Tables[0].Rows[0];
-                        ProgramId = (string)dsRow1[0].ToString();
+                        ProgramId = dsRow1[0].ToString();
                         foreach (DataRow dsRow1x in dataSet.Tables[0].Rows)
                         {
                             ProgramTitle = dsRow1x[0].ToString();
@@ -1214,13 +1206,13 @@ namespace MCEClassLibraryXP
                 {                    
                     string strID = "";
                     IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
-                    IRecordingScheduleItemsIDs RecordingScheduleItem = null;
+                    IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                     RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
-                    RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_OK);
+                    RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_OK);
 
-                    for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                    for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                     {
-                        IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
+                        IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
                         strID = Convert.ToString(ScheduleItem.Id);
                     }
 
@@ -1293,7 +1285,7 @@ namespace MCEClassLibraryXP
             try
             {
                 IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
-                IRecordingScheduleItemsIDs RecordingScheduleItem = null;
+                IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                 IRecordingScheduleItem ScheduleItem = null;
                 RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
 
@@ -1301,16 +1293,13 @@ namespace MCEClassLibraryXP
                 // reported; with several, the last one wins.
                 if (CurrentRecord == "")
                 {
-                    RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING);
-                    for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                    RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING);
+                    for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                     {
-                        IRecordingScheduleItem ScheduleItem1 = RecordingScheduleItem.ScheduleItem(i);
-                        ScheduleItem = ScheduleItem1;
+                        ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
                     }
                     if (ScheduleItem != null)
                     {
-                        // Service ID
-                        string strServiceId = ScheduleItem.ServiceID;
                         // title
                         string strTitle = ScheduleItem.Title;
                         if (strTitle == "" || strTitle == null)
@@ -1340,11 +1329,11 @@ namespace MCEClassLibraryXP
                     }
                 }
 
-                RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
+                RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_ON);
                 ScheduleItem = null;
-                for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                 {
-                    IRecordingScheduleItem ScheduleItem1 = RecordingScheduleItem.ScheduleItem(i);
+                    IRecordingScheduleItem ScheduleItem1 = RecordingScheduleItemsIDs.ScheduleItem(i);
                     // The tracked recording is left out, so the next schedule is reported instead
                     // of the current one.
                     if (ScheduleItem1.Id.ToString() == CurrentRecord)
@@ -1370,8 +1359,6 @@ namespace MCEClassLibraryXP
                 nTimeGap = nTimeGap / (600000000);
                 if (nTimeGap < 2)
                 {
-                    // Service ID
-                    string strServiceId = ScheduleItem.ServiceID;
                     // title
                     string strTitle = ScheduleItem.Title;
                     if (strTitle == "" || strTitle == null)
@@ -1421,13 +1408,13 @@ namespace MCEClassLibraryXP
             {
                 string tempID = "";
                 IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
-                IRecordingScheduleItemsIDs RecordingScheduleItem = null;
+                IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                 RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
-                RecordingScheduleItem = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_OK);
+                RecordingScheduleItemsIDs = RecordingScheduleItems.ItemsWithState(DVRSTATE.SCHEDULE_RECORDING | DVRSTATE.SCHEDULE_RECORDING_OK);
 
-                for (int i = 0; i < RecordingScheduleItem.Count; ++i)
+                for (int i = 0; i < RecordingScheduleItemsIDs.Count; ++i)
                 {
-                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItem.ScheduleItem(i);
+                    IRecordingScheduleItem ScheduleItem = RecordingScheduleItemsIDs.ScheduleItem(i);
                     Trace.WriteLine("[CMCEClassLibraryXP] GetMatchedScheduleID " + ScheduleItem.EndTime + " " + Convert.ToDateTime(StartTime).AddMinutes(Convert.ToInt32(duration)).ToUniversalTime());
                     
                     Trace.WriteLine("[CMCEClassLibraryXP] GetMatchedScheduleID " + ScheduleItem.ChannelNum + " " + id);
