@@ -64,13 +64,13 @@ namespace MCEClassLibrary
             try
             {
                 var scheduleEvent = _EventSchedule.GetScheduleEventWithId(scheduleEventId);
-                var r = scheduleEvent.GetScheduleRequest();
+                var request = scheduleEvent.GetScheduleRequest();
                 Boolean cancelRequest = true;
 
                 // The whole request is cancelled only when every other event in it is in the
                 // Conflict or Alternate state. If any sibling would still record, only this one
                 // event is cancelled, so the rest of the series survives.
-                foreach (ScheduleEvent s in r.GetScheduleEvents())
+                foreach (ScheduleEvent s in request.GetScheduleEvents())
                 {
                     if ((s.State != ScheduleEventStates.Conflict) &&
                         (s.State != ScheduleEventStates.Alternate) &&
@@ -86,7 +86,7 @@ namespace MCEClassLibrary
                 {
                     Trace.WriteLine("[CMCEClassLibrary][DeleteMCESchedule] Whole ScheduleRequest is deleted");
                     scheduleEvent.Cancel();
-                    r.Cancel();
+                    request.Cancel();
                 }
                 else
                 {
@@ -107,7 +107,7 @@ namespace MCEClassLibrary
 
         static void CreateManualRecordRequestXML(string channelNumber, string startTime, string duration, string repeatMode)
         {
-            Trace.WriteLine("[CMCEClassLibrary][CreateMenualRecordRequestXML] ChannelNumber = " + channelNumber + ", StartTime(UTC) = " + startTime + ", Duration = " + duration);
+            Trace.WriteLine("[CMCEClassLibrary][CreateManualRecordRequestXML] ChannelNumber = " + channelNumber + ", StartTime(UTC) = " + startTime + ", Duration = " + duration);
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.IndentChars = ("   ");
@@ -115,11 +115,11 @@ namespace MCEClassLibrary
 
             // The same path is written by both XML builders and read by the schedulers, so all of
             // them must keep using the same file name.
-            String BackupDestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData ) + "\\NordeVel\\NordeVel Live\\example.xml";
+            String RecordRequestXMLpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData ) + "\\NordeVel\\NordeVel Live\\example.xml";
             // Convert.ToInt32 throws on non-numeric text. Only values 1..127 add daysOfWeek and
             // isRecurring; 0, negative values and values above 127 produce a one-off recording.
             int irepeatMode = Convert.ToInt32(repeatMode);
-            XmlWriter writer = XmlWriter.Create(BackupDestinationPath, settings);
+            XmlWriter writer = XmlWriter.Create(RecordRequestXMLpath, settings);
 
             writer.WriteStartDocument();
             writer.WriteStartElement("clickToRecord", "urn:schemas-microsoft-com:ehome:clicktorecord");
@@ -291,11 +291,11 @@ namespace MCEClassLibrary
             settings.IndentChars = ("   ");
             settings.NewLineOnAttributes = true;
 
-            String BackupDestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml";
+            String RecordRequestXMLpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\NordeVel\\NordeVel Live\\example.xml";
             // ToInt16 throws for values outside -32768..32767. Any positive value only sets
             // isRecurring, with no day mask.
             int irepeatMode = System.Convert.ToInt16(RepeatMode);
-            XmlWriter writer = XmlWriter.Create(BackupDestinationPath, settings);
+            XmlWriter writer = XmlWriter.Create(RecordRequestXMLpath, settings);
 
             writer.WriteStartDocument();
             writer.WriteStartElement("clickToRecord", "urn:schemas-microsoft-com:ehome:clicktorecord");
@@ -456,21 +456,19 @@ namespace MCEClassLibrary
             // FILETIME units, and 116444736000000000 is the 1601-to-1970 offset in those units.
             // For example, "0" maps to 1970-01-01 00:00 UTC and "60" maps to one minute later.
             // long.Parse throws on non-numeric input, and nothing here catches it.
-            DateTime s = DateTime.FromFileTime(long.Parse(startTime) * 10000000L + 116444736000000000L);
-            DateTime StartTime = s.ToUniversalTime();
+            DateTime StartTime = DateTime.FromFileTime(long.Parse(startTime) * 10000000L + 116444736000000000L).ToUniversalTime();
             // The end time uses the same seconds-since-1970 conversion as the start time.
-            DateTime e = DateTime.FromFileTime(long.Parse(endTime) * 10000000L + 116444736000000000L);
-            DateTime EndTime = e.ToUniversalTime();
+            DateTime EndTime = DateTime.FromFileTime(long.Parse(endTime) * 10000000L + 116444736000000000L).ToUniversalTime();
 
             Trace.WriteLine("[CMCEClassLibrary][GetMCEEPG] ServiceId = " + serviceId + ", " + StartTime + "-" + EndTime);
             string retString = "";
 
             ICollection<ScheduleInfo> schedules = _EPGProvider.GetSchedules(serviceId, StartTime, EndTime);
-            foreach (ScheduleInfo s2 in schedules)
+            foreach (ScheduleInfo schedule in schedules)
             {
                 // The episode number is written without escaping, unlike title, description and
                 // keywords.
-                retString += "\"" + ConvertToEscapeString(s2.ProgramTitle) + "\",\"" + s2.StartTime.ToLocalTime().ToFileTime() + "\",\"" + s2.EndTime.ToLocalTime().ToFileTime() + "\",\"" + ConvertToEscapeString(s2.ProgramDescription) + "\",\"" + s2.ProgramEpisodeNumber + "\",\"" + ConvertToEscapeString(s2.ProgramKeywords) + "\";";
+                retString += "\"" + ConvertToEscapeString(schedule.ProgramTitle) + "\",\"" + schedule.StartTime.ToLocalTime().ToFileTime() + "\",\"" + schedule.EndTime.ToLocalTime().ToFileTime() + "\",\"" + ConvertToEscapeString(schedule.ProgramDescription) + "\",\"" + schedule.ProgramEpisodeNumber + "\",\"" + ConvertToEscapeString(schedule.ProgramKeywords) + "\";";
             }
             return retString;
         }
@@ -556,13 +554,13 @@ namespace MCEClassLibrary
                         return false;
                     }
 
-                    DateTime utcNow = DateTime.Now;
-                    String StartTime = utcNow.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:00");
+                    DateTime localNow = DateTime.Now;
+                    String StartTime = localNow.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:00");
 
                     if (nearestScheduleEvent != null)
                     {
                         DateTime nearestStartTimeLocal = nearestScheduleEvent.StartTime.ToLocalTime();
-                        long startRecordNearestScheduleEventInterval = (nearestStartTimeLocal.Ticks - utcNow.Ticks);
+                        long startRecordNearestScheduleEventInterval = (nearestStartTimeLocal.Ticks - localNow.Ticks);
                         // This converts ticks to whole minutes and rounds any remainder up. For
                         // example, 90 s until the next event gives 2 minutes, and exactly 120 s
                         // stays 2.
@@ -618,26 +616,26 @@ namespace MCEClassLibrary
 
             // DateTime.MinValue serves as the "nothing seen yet" marker, so the first event always
             // seeds the minimum.
-            DateTime earliseStartTime = DateTime.MinValue;
-            ScheduleEvent earliseEvent = null;
+            DateTime earliestStartTime = DateTime.MinValue;
+            ScheduleEvent earliestEvent = null;
 
             foreach (ScheduleEvent e in scheduleEvents)
             {
                 // The earliest WillOccur event within _MaxEpgRange days is kept; on equal start
                 // times the first one seen wins.
-                if (earliseStartTime == DateTime.MinValue) // the first record
+                if (earliestStartTime == DateTime.MinValue) // the first record
                 {
-                    earliseEvent = e;
-                    earliseStartTime = e.StartTime;
+                    earliestEvent = e;
+                    earliestStartTime = e.StartTime;
                 }
-                int compareResult = DateTime.Compare(earliseStartTime, e.StartTime);
+                int compareResult = DateTime.Compare(earliestStartTime, e.StartTime);
                 if (compareResult > 0)
                 {
-                    earliseEvent = e;
-                    earliseStartTime = e.StartTime;
+                    earliestEvent = e;
+                    earliestStartTime = e.StartTime;
                 }
             }
-            return earliseEvent;
+            return earliestEvent;
         }
 
         /// <summary>
@@ -658,30 +656,30 @@ namespace MCEClassLibrary
             programTitle = string.Empty;
             programTime = string.Empty;
 
-            Boolean hasChannal = false;
+            Boolean hasChannel = false;
             foreach (ChannelInfo channel in GetChannelList())
             {
                 if (channel.ServiceId == serviceId)
                 {
                     channelNumber = channel.ChannelNumber;
-                    hasChannal = true;
+                    hasChannel = true;
                     break;
                 }
             }
 
             Boolean hasProgram = false;
-            ScheduleInfo nowSchdule = _EPGProvider.GetCurrentSchedule(serviceId);
-            if (nowSchdule != null)
+            ScheduleInfo nowSchedule = _EPGProvider.GetCurrentSchedule(serviceId);
+            if (nowSchedule != null)
             {
-                programTitle = nowSchdule.ProgramTitle;
-                programTime = nowSchdule.StartTime.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss");
+                programTitle = nowSchedule.ProgramTitle;
+                programTime = nowSchedule.StartTime.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss");
 
                 hasProgram = true;
             }
 
             // True requires both a matching service id in the lineup and a current guide entry;
             // the out values may still be partly filled when false is returned.
-            if (hasChannal && hasProgram)
+            if (hasChannel && hasProgram)
             {
                 Trace.WriteLine("[CMCEClassLibrary][GetCurrentProgramData] ServiceId = " + serviceId + ", ChannelNumber = " + channelNumber + ", Title = " + programTitle + ", StartTime = " + programTime);
                 return true;
@@ -713,7 +711,7 @@ namespace MCEClassLibrary
             {
                 RecordingScheduleId = e.Id;
             }
-            Trace.WriteLine("[CMCEClassLibrary][GetRecordingScheduleId] RecodingScheduleId = " + RecordingScheduleId);
+            Trace.WriteLine("[CMCEClassLibrary][GetRecordingScheduleId] RecordingScheduleId = " + RecordingScheduleId);
 
             return RecordingScheduleId;
         }
@@ -730,12 +728,12 @@ namespace MCEClassLibrary
 
             if ( (scheduleEventId != null) && ( scheduleEventId.Length > 0) )
             {
-                ScheduleEvent eventScheduler = _EventSchedule.GetScheduleEventWithId(scheduleEventId);
-                if (eventScheduler != null)
+                ScheduleEvent scheduleEvent = _EventSchedule.GetScheduleEventWithId(scheduleEventId);
+                if (scheduleEvent != null)
                 {
                     // ToString throws when FileName is missing; callers such as
                     // RecordCurrentProgram catch this.
-                    recordPath = eventScheduler.GetExtendedProperty("FileName").ToString();
+                    recordPath = scheduleEvent.GetExtendedProperty("FileName").ToString();
                     Trace.WriteLine("[CMCEClassLibrary][GetScheduleRecordPath] return " + recordPath);
                 }
                 else
@@ -1079,13 +1077,13 @@ namespace MCEClassLibrary
 
         protected Int32 GetWaitForRecordingTime()
         {
-            Int32 waitForRecodringSec;
+            Int32 waitForRecordingSec;
             RegistryKey myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live");
             // A non-numeric value throws from the constructor, and a missing key makes OpenSubKey
             // return null.
-            waitForRecodringSec = Convert.ToInt32((String)myKey.GetValue("WaitRecordTime", "5"));
+            waitForRecordingSec = Convert.ToInt32((String)myKey.GetValue("WaitRecordTime", "5"));
             myKey.Close();
-            return waitForRecodringSec;
+            return waitForRecordingSec;
         }
 
         protected Boolean GetScheduleEventExtraInformation(ScheduleEvent scheduleEvent, out string title, out string description, out string channelNumber, out string channelName)
@@ -1095,7 +1093,7 @@ namespace MCEClassLibrary
             channelNumber = string.Empty;
             channelName = string.Empty;
 
-            Boolean InfomationValid = true;
+            Boolean InformationValid = true;
 
             try
             {
@@ -1107,7 +1105,7 @@ namespace MCEClassLibrary
                 }
                 else
                 {
-                    InfomationValid = false;
+                    InformationValid = false;
                 }
 
                 // Title and description are cached per event id for the life of this object, so
@@ -1130,15 +1128,15 @@ namespace MCEClassLibrary
                 Trace.WriteLine("[CMCEClassLibrary][GetScheduleEventExtraInformation] Warning! ExceededLimit, ScheduleEvent = " + scheduleEvent.Id);
                 title = string.Empty;
                 description = string.Empty;
-                InfomationValid = true;
+                InformationValid = true;
             }
             catch (EventScheduleException exception)
             {
                 Trace.WriteLine("[CMCEClassLibrary][GetScheduleEventExtraInformation] Failed, " + exception.Message);
-                InfomationValid = false;
+                InformationValid = false;
             }
 
-            return InfomationValid;
+            return InformationValid;
         }
         protected string ConvertToEscapeString(string targetString)
         {

@@ -42,11 +42,10 @@ namespace MCEClassLibrary
         protected Service GetServiceFromId(string serviceId)
         {
             Service service = null;
-            // This store handle is never used; the loop opens its own.
             Services listOfServices = new Services(ObjectStore.Open());
             // Linear scan over every service; an unknown or null id yields null, and the first
             // match wins.
-            foreach (Service currentService in (Services) new Services(ObjectStore.Open()))
+            foreach (Service currentService in listOfServices)
             {
                 if (currentService.GetUIdValue() == serviceId)
                 {
