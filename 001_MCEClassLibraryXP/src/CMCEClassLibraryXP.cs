@@ -37,8 +37,8 @@ namespace MCEClassLibraryXP
         public CMCEClassLibraryXP()
         {
             CurrentRecord = "";
-            MCENextScheduleEvent = (IntPtr)0;
-            MCENextScheduleEvent2 = (IntPtr)0;
+            MCENextScheduleEvent = IntPtr.Zero;
+            MCENextScheduleEvent2 = IntPtr.Zero;
             bIsRecording = false;
             strApproachingSchedule = "";
             strApproachingScheduleID = "";
@@ -677,21 +677,21 @@ namespace MCEClassLibraryXP
                     // FILETIME minus 116444736000000000, which is the 100-ns count from 1601 to
                     // 1970, divided by 10^7 gives Unix seconds. For example, 1970-01-01 00:00
                     // local time gives 0.
-                    Trace.WriteLine("[CLScheduleHandling] GetMCEEPG() StartTime = " + ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000) + " EndTime " + ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000));
+                    Trace.WriteLine("[CLScheduleHandling] GetMCEEPG() StartTime = " + ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond) + " EndTime " + ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond));
                     Trace.WriteLine("[CLScheduleHandling] GetMCEEPG() StartTime = " + StartTime + " EndTime " + EndTime);
                     // An entry is skipped only when it lies wholly after EndTime or wholly before
                     // StartTime. Entries that cross either bound are kept. Non-numeric bounds
                     // throw, and nothing here catches the exception.
-                    if ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000 > Convert.ToInt64(EndTime))
+                    if ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond > Convert.ToInt64(EndTime))
                     {
-                        if ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000 > Convert.ToInt64(EndTime))
+                        if ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond > Convert.ToInt64(EndTime))
                         {
                             continue;
                         }
                     }
-                    if ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000 < Convert.ToInt64(StartTime))
+                    if ((startTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond < Convert.ToInt64(StartTime))
                     {
-                        if ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000 < Convert.ToInt64(StartTime))
+                        if ((endTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond < Convert.ToInt64(StartTime))
                         {
                             continue;
                         }
@@ -962,7 +962,7 @@ namespace MCEClassLibraryXP
                         // 600000000 ticks is one minute. For example, a schedule 90.5 minutes away
                         // gives a gap of 90, because integer division rounds down. With no
                         // upcoming schedule the gap stays at 30 minutes.
-                        nTimeGap = nTimeGap / (600000000);
+                        nTimeGap = nTimeGap / TimeSpan.TicksPerMinute;
                     }
                     // Less than two minutes is too short to record, so live streaming is switched
                     // off and the call fails.
@@ -1356,7 +1356,7 @@ namespace MCEClassLibraryXP
                 // Minutes until start, counted in ticks against UTC now and rounded toward zero. A
                 // start time already past gives a negative value, which still counts as
                 // approaching.
-                nTimeGap = nTimeGap / (600000000);
+                nTimeGap = nTimeGap / TimeSpan.TicksPerMinute;
                 if (nTimeGap < 2)
                 {
                     // title

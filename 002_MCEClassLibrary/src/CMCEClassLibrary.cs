@@ -58,8 +58,8 @@ namespace MCEClassLibrary
         public CMCEClassLibrary()
         {
 
-            MCENextScheduleEvent = (System.IntPtr)0;
-            MCENextScheduleEvent2 = (System.IntPtr)0;
+            MCENextScheduleEvent = IntPtr.Zero;
+            MCENextScheduleEvent2 = IntPtr.Zero;
 
             RandomID = "";
             bIsCurrentIDset = true;
@@ -901,8 +901,8 @@ namespace MCEClassLibrary
                         // Subtracting 116444736000000000 (the FILETIME of 1970-01-01) and dividing
                         // by 10^7 gives Unix seconds of the local time; for example
                         // 116444772000000000 gives 3600.
-                        Int64 startSec = (startTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
-                        Int64 endSec = (endTime.ToLocalTime().ToFileTime() - 116444736000000000) / 10000000;
+                        Int64 startSec = (startTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond;
+                        Int64 endSec = (endTime.ToLocalTime().ToFileTime() - 116444736000000000) / TimeSpan.TicksPerSecond;
                         Int64 requestStart = Convert.ToInt64(StartTime);
                         Int64 requestEnd = Convert.ToInt64(EndTime);
 
@@ -1089,7 +1089,7 @@ namespace MCEClassLibrary
                     // next requested recording; 90 minutes ahead is 54,000,000,000 ticks, giving
                     // 90.
                     minutes = nearestStartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks;
-                    minutes = minutes / (10 * 1000000 * 60);
+                    minutes = minutes / TimeSpan.TicksPerMinute;
                 }
 
                 Trace.WriteLine("[CMCEClassLibrary] RecordCurrentProgram AddMCESchedule retry smaller schedule " + Convert.ToString(minutes));
@@ -1412,7 +1412,7 @@ namespace MCEClassLibrary
                 }
 
                 Int64 minutes = nearestScheduleEvent.StartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks;
-                minutes = minutes / (10 * 1000000 * 60);
+                minutes = minutes / TimeSpan.TicksPerMinute;
 
                 // Only a requested recording starting within two minutes (or already overdue) is
                 // reported, with status "1"; otherwise the result is "".
@@ -1567,10 +1567,9 @@ namespace MCEClassLibrary
                     }
 
 
-                    // Compares the raw value 128 rather than an enum member; any change reaching
-                    // this state ends the live stream and flags currentRecordError, whatever its
-                    // event id.
-                    if ((int)e.Changes[i].NewState == 128) //128 is Invaild , do invaild
+                    // Any change reaching the Invalid state ends the live stream and flags
+                    // currentRecordError, whatever its event id.
+                    if (e.Changes[i].NewState == ScheduleEventStates.Invalid)
                     {
                         Trace.WriteLine("[CMCEClassLibrary] CASE 3, IN");
                         CurrentRecord = null;

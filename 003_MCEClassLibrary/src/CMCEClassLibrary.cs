@@ -456,9 +456,9 @@ namespace MCEClassLibrary
             // FILETIME units, and 116444736000000000 is the 1601-to-1970 offset in those units.
             // For example, "0" maps to 1970-01-01 00:00 UTC and "60" maps to one minute later.
             // long.Parse throws on non-numeric input, and nothing here catches it.
-            DateTime StartTime = DateTime.FromFileTime(long.Parse(startTime) * 10000000L + 116444736000000000L).ToUniversalTime();
+            DateTime StartTime = DateTime.FromFileTime(long.Parse(startTime) * TimeSpan.TicksPerSecond + 116444736000000000L).ToUniversalTime();
             // The end time uses the same seconds-since-1970 conversion as the start time.
-            DateTime EndTime = DateTime.FromFileTime(long.Parse(endTime) * 10000000L + 116444736000000000L).ToUniversalTime();
+            DateTime EndTime = DateTime.FromFileTime(long.Parse(endTime) * TimeSpan.TicksPerSecond + 116444736000000000L).ToUniversalTime();
 
             Trace.WriteLine("[CMCEClassLibrary][GetMCEEPG] ServiceId = " + serviceId + ", " + StartTime + "-" + EndTime);
             string retString = "";
@@ -564,13 +564,13 @@ namespace MCEClassLibrary
                         // This converts ticks to whole minutes and rounds any remainder up. For
                         // example, 90 s until the next event gives 2 minutes, and exactly 120 s
                         // stays 2.
-                        if ((startRecordNearestScheduleEventInterval % (TimeSpan.TicksPerSecond * 60)) > 0)
+                        if ((startRecordNearestScheduleEventInterval % TimeSpan.TicksPerMinute) > 0)
                         {
-                            startRecordNearestScheduleEventInterval = (startRecordNearestScheduleEventInterval / (TimeSpan.TicksPerSecond * 60)) + 1;
+                            startRecordNearestScheduleEventInterval = (startRecordNearestScheduleEventInterval / TimeSpan.TicksPerMinute) + 1;
                         }
                         else
                         {
-                            startRecordNearestScheduleEventInterval = (startRecordNearestScheduleEventInterval / (TimeSpan.TicksPerSecond * 60));
+                            startRecordNearestScheduleEventInterval = (startRecordNearestScheduleEventInterval / TimeSpan.TicksPerMinute);
                         }
 
                         // The one-click recording is shortened so it ends before the nearest
@@ -871,7 +871,7 @@ namespace MCEClassLibrary
                             Trace.WriteLine("[CMCEClassLibrary][GetApproachingSchedule] WillOccurring ScheduleEvent is Found");
 
                             // return the approachEvent if it will occur in 2 minutes
-                            long approachRecordTime = ((approachingEvent.StartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks) / TimeSpan.TicksPerSecond) / 60;
+                            long approachRecordTime = (approachingEvent.StartTime.Ticks - DateTime.Now.ToUniversalTime().Ticks) / TimeSpan.TicksPerMinute;
                             if (approachRecordTime < 2 && GetScheduleEventExtraInformation(approachingEvent, out title, out description, out channelNumber, out channelName))
                             {
                                 title = ConvertToEscapeString(title);
