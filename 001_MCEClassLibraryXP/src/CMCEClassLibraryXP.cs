@@ -1406,7 +1406,7 @@ namespace MCEClassLibraryXP
         {
             lock (this)
             {
-                string tempID = "";
+                string matchedID = "";
                 IRecordingScheduleItems RecordingScheduleItems = default(IRecordingScheduleItems);
                 IRecordingScheduleItemsIDs RecordingScheduleItemsIDs = null;
                 RecordingScheduleItems = objRecordHelper.GetRecordingScheduleItems();
@@ -1420,12 +1420,12 @@ namespace MCEClassLibraryXP
                     Trace.WriteLine("[CMCEClassLibraryXP] GetMatchedScheduleID " + ScheduleItem.ChannelNum + " " + id);
                     if (ScheduleItem.EndTime == Convert.ToDateTime(StartTime).AddMinutes(Convert.ToInt32(duration)).ToUniversalTime() && ScheduleItem.ChannelNum == Convert.ToInt32(id))
                     {
-                        tempID = Convert.ToString(ScheduleItem.Id);
+                        matchedID = Convert.ToString(ScheduleItem.Id);
                         break;
                     }
 
                 }
-                if (tempID == "")
+                if (matchedID == "")
                 {
                     return false;
                 }

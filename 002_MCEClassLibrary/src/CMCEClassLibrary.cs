@@ -990,22 +990,22 @@ namespace MCEClassLibrary
         public string GetMCEchannellist()
         {
             Trace.WriteLine("[CMCEClassLibrary] GetMCEchannellist");
-            String return_object = "";
+            String strResult = "";
 
             try
             {
 
                 Lineup lineup = new Lineup();
-                IDictionary<string, string> serviceid = lineup.GetServiceIds();
-                IDictionary<string, string> callsign = lineup.GetCallSigns();
+                IDictionary<string, string> serviceIds = lineup.GetServiceIds();
+                IDictionary<string, string> callSigns = lineup.GetCallSigns();
 
                 ChannelLists.Clear();
                 // Lineup keys are displayed numbers mapped to service ids; a service with no
                 // callsign entry is taken as one with an empty callsign.
-                foreach (KeyValuePair<string, string> pair in serviceid)
+                foreach (KeyValuePair<string, string> pair in serviceIds)
                 {
                     ChannelInfo channel = new ChannelInfo();
-                    if (!callsign.TryGetValue(pair.Value, out channel.CallSign))
+                    if (!callSigns.TryGetValue(pair.Value, out channel.CallSign))
                         channel.CallSign = String.Empty;
                     channel.Service = pair.Value;
                     channel.DisplayedNumber = pair.Key;
@@ -1024,7 +1024,7 @@ namespace MCEClassLibrary
 
                 for (int i = 0; i < ChannelLists.Count; i++)
                 {
-                    return_object += (
+                    strResult += (
                                              ((ChannelInfo)ChannelLists[i]).CallSign + "," //strEPGServiceCallSign
                                             + ((ChannelInfo)ChannelLists[i]).Service + "," //strEPGServiceID
                                             + ((ChannelInfo)ChannelLists[i]).DisplayedNumber + ";" //strEPGServiceDisplayedNumber
@@ -1035,7 +1035,7 @@ namespace MCEClassLibrary
             {
                 Trace.WriteLine("[CMCEClassLibrary] GetMCEchannellist Exception = " + ex.ToString());
             }
-            return return_object;
+            return strResult;
         }
 
         //RecordCurrentProgram is for UPnP Live TV only
