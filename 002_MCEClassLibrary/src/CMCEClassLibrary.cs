@@ -635,7 +635,6 @@ namespace MCEClassLibrary
             // This collects the cancelled events of the old series so the same dates can be
             // cancelled again in the new one.
             IList<ScheduleEvent> cancelledOriginalSchedules = new List<ScheduleEvent>();
-             cancelledOriginalSchedules.Clear();
             foreach (ScheduleEvent se in originalSchedules)
             {
                 if (se.State == ScheduleEventStates.Cancelled)
